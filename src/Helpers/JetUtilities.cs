@@ -1,0 +1,113 @@
+using System;
+using System.Windows;
+using System.IO;
+using System.Data.Entity;
+using System.Data.SqlClient;
+using System.Data.Common;
+using System.Reflection;
+
+namespace Welronia.Fpsico.Helpers
+{
+    public class JetUtilities
+    {
+        public const string AccessOleDbConnectionStringFormat = "Data Source={0};Provider=Microsoft.Jet.OLEDB.4.0;";
+
+        /// <summary>
+        /// Compacta el archivo jet.
+        /// </summary>
+        /// <param name="fileName">Nombre del archivo de origen.</param>
+        /// <returns>True si lo logra compactar, caso contrario false.</returns>
+        public static bool CompactJetDatabase(string fileName)
+        {
+            try
+            {
+                string sourceDb = AppDomain.CurrentDomain.BaseDirectory + fileName;
+
+                var folder = Path.GetDirectoryName(sourceDb);
+                var restoreFileName = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".mdb");
+
+                object objJet = Activator.CreateInstance(Type.GetTypeFromProgID("JRO.JetEngine"));
+                object[] parameters = new object[] { string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password=DB_PASSWORD_PLACEHOLDER;Data source={0}; Persist Security Info=False",
+                    sourceDb), string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password=DB_PASSWORD_PLACEHOLDER;Data source={0}; Jet OLEDB:Engine Type=5", restoreFileName) };
+                objJet.GetType().InvokeMember("CompactDatabase", BindingFlags.InvokeMethod, null, objJet, parameters);
+                File.Delete(sourceDb);
+                File.Copy(restoreFileName, sourceDb, true);
+                File.Delete(restoreFileName);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(objJet);
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                App.LogCurrentException(ex);
+                MessageBox.Show(String.Format("Error: {0} ", ex.Message));
+                throw;
+            }
+        }
+    }
+
+    public class ValoracionResumenEstudio
+    {
+        public int StudyId { get; set; }
+        public short FactorId { get; set; }
+        public string Code { get; set; }
+        public int TotalWeight { get; set; }
+        public short ZoneId { get; set; }
+        public int Workers { get; set; }
+        public double Percent { get; set; }
+    }
+
+    public class TrabajadoresFactorYRiesgo
+    {
+        public short FactorId { get; set; }
+        public short ZoneId { get; set; }
+        public int Workers { get; set; }
+    }
+
+    public class SamplesFactor
+    {
+        public short FactorId { get; set; }
+        public double Sample { get; set; }
+        public string Rank { get; set; }
+    }
+
+    public class StatisticData
+    {
+        public short FactorId { get; set; }
+        public double Mean { get; set; }
+        public string Rank { get; set; }
+        public double Median { get; set; }
+        public double StandardDeviation { get; set; }
+    }
+
+    public class PreguntasPorFactor
+    {
+        public string Code { get; set; }
+        public string Pregunta { get; set; }
+        public string Respuesta { get; set; }
+        public int Count { get; set; }
+        public int QuestionId { get; set; }
+        public int AnswerId { get; set; }
+        public string AU { get; set; }
+
+        public int SurveyId { get; set; }
+        public short FactorId { get; set; }
+        public int AnswerTemplateId { get; set; }
+
+    }
+
+    public class ComparativoResumen
+    {
+        public int StudyId { get; set; }
+        public int SurveyId { get; set; }
+        public short FactorId { get; set; }
+        public string Code { get; set; }
+        public int TotalWeight { get; set; }
+        public short ZoneId { get; set; }
+        public int Workers { get; set; }
+        public double Percent { get; set; }
+        public string AU { get; set; }
+        public int AUId { get; set; }
+        public bool MinorValue { get; set; }
+    }
+}
