@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace Welronia.Fpsico.Views
+{
+    public partial class Shell : Window
+    {
+        public Shell()
+        {
+            InitializeComponent();
+        }
+    }
+}
