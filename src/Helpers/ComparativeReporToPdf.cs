@@ -1,5 +1,5 @@
 using Welronia.Fpsico.Data;
-using Welronia.Fpsico.ReportClasses;
+using static Welronia.Fpsico.Helpers.ReportClasses;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using MathNet.Numerics.Statistics;
@@ -15,11 +15,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using static Welronia.Fpsico.ReportClasses.ReportClasses;
+using static Welronia.Fpsico.Helpers.ReportClasses;
 using System.ComponentModel.DataAnnotations;
 using Welronia.Fpsico.ViewModels;
 using Font = iTextSharp.text.Font;
-using Color = iTextSharp.text.Color;
+using Color = iTextSharp.text.BaseColor;
 using Rectangle = System.Drawing.Rectangle;
 
 namespace Welronia.Fpsico.Helpers
@@ -49,15 +49,15 @@ namespace Welronia.Fpsico.Helpers
         {
             rc = new ReportClasses();
             rc.BaseFont = BaseFont.CreateFont("Helvetica", "Cp1252", false);
-            rc.FontNormal = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.NORMAL, Color.BLACK));
-            rc.FontUnderline = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.UNDERLINE, Color.BLACK));
-            rc.FontBold = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.BOLD, Color.BLACK));
-            rc.FontSmall = new Font(rc.BaseFont, 10, iTextSharp.text.Font.NORMAL, Color.BLACK);
-            rc.FontXSmall = new Font(rc.BaseFont, 8, iTextSharp.text.Font.NORMAL, Color.BLACK);
-            rc.FontBig = new Font(rc.BaseFont, 16, iTextSharp.text.Font.NORMAL, Color.BLACK);
-            rc.FontBigBold = new Font(rc.BaseFont, 18, iTextSharp.text.Font.NORMAL, Color.BLACK);
-            rc.FontXtraSmall = new Font(FontFactory.GetFont("Arial", 4, iTextSharp.text.Font.NORMAL, Color.BLACK));
-            rc.FontCursive = new Font(rc.BaseFont, 16, iTextSharp.text.Font.ITALIC, Color.BLACK);
+            rc.FontNormal = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.NORMAL, Color.Black));
+            rc.FontUnderline = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.UNDERLINE, Color.Black));
+            rc.FontBold = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.BOLD, Color.Black));
+            rc.FontSmall = new Font(rc.BaseFont, 10, iTextSharp.text.Font.NORMAL, Color.Black);
+            rc.FontXSmall = new Font(rc.BaseFont, 8, iTextSharp.text.Font.NORMAL, Color.Black);
+            rc.FontBig = new Font(rc.BaseFont, 16, iTextSharp.text.Font.NORMAL, Color.Black);
+            rc.FontBigBold = new Font(rc.BaseFont, 18, iTextSharp.text.Font.NORMAL, Color.Black);
+            rc.FontXtraSmall = new Font(FontFactory.GetFont("Arial", 4, iTextSharp.text.Font.NORMAL, Color.Black));
+            rc.FontCursive = new Font(rc.BaseFont, 16, iTextSharp.text.Font.ITALIC, Color.Black);
             ProgressProperties = progressProperties;
         }
 

@@ -1,5 +1,5 @@
 using Welronia.Fpsico.Data;
-using ReportClasses;
+using static Welronia.Fpsico.Helpers.ReportClasses;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,4 +1,3 @@
-using Welronia.Fpsico.Base;
 using Welronia.Fpsico.Data;
 using Welronia.Fpsico.ViewModels;
 using iTextSharp.text;
@@ -513,7 +512,7 @@ namespace Welronia.Fpsico.Helpers
                 PdfStamper stamper = new PdfStamper(reader, fs);
 
                 // control de metadatos
-                Hashtable metaTagInfo = reader.Info;
+                var metaTagInfo = reader.Info;
                 metaTagInfo["Title"] = sTitle;
                 metaTagInfo["Author"] = "Example Safety Institute";
                 string copyright = "Ⓒ Example Safety Institute";
@@ -619,7 +618,9 @@ namespace Welronia.Fpsico.Helpers
         public PdfPCell AddImage(System.Drawing.Bitmap bmp)
         {
             //Crea la celda y le pone la imagen
-            iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(bmp, System.Drawing.Imaging.ImageFormat.Png);
+            var png = new MemoryStream();
+            bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(png.ToArray());
             img.ScaleAbsoluteWidth((float)decimal.Divide(bmp.Width, 3));
             img.ScaleAbsoluteHeight((float)decimal.Divide(bmp.Height, 3));
             PdfPCell cell = new PdfPCell(img) { BorderWidth = 0, HorizontalAlignment = Element.ALIGN_LEFT };
@@ -636,7 +637,7 @@ namespace Welronia.Fpsico.Helpers
         /// <seealso cref="PdfPTable" />
         public void SetCell(ref PdfPTable tableX4, string text)
         {
-            PdfPCell cell = new PdfPCell(new Phrase(text, FontNormal)) { Border = 15, BorderColor = iTextSharp.text.Color.BLACK, Padding = 4, HorizontalAlignment = Element.ALIGN_CENTER };
+            PdfPCell cell = new PdfPCell(new Phrase(text, FontNormal)) { Border = 15, BorderColor = iTextSharp.text.BaseColor.Black, Padding = 4, HorizontalAlignment = Element.ALIGN_CENTER };
             tableX4.AddCell(cell);
         }
 
@@ -655,7 +656,7 @@ namespace Welronia.Fpsico.Helpers
         /// <seealso cref="PdfPTable" />
         public void SetCell2(ref PdfPTable table, string text, int borderWidth, int padding, Font font, int colSpan = 1, int alignment = Element.ALIGN_CENTER)
         {
-            PdfPCell cell = new PdfPCell(new Phrase(text, font)) { BorderWidth = borderWidth, BorderColor = iTextSharp.text.Color.BLACK, Padding = padding, Colspan = colSpan, HorizontalAlignment = alignment };
+            PdfPCell cell = new PdfPCell(new Phrase(text, font)) { BorderWidth = borderWidth, BorderColor = iTextSharp.text.BaseColor.Black, Padding = padding, Colspan = colSpan, HorizontalAlignment = alignment };
             table.AddCell(cell);
         }
 

@@ -27,19 +27,19 @@ namespace Welronia.Fpsico.Helpers
                 BaseFont,
                 12,
                 iTextSharp.text.Font.NORMAL,
-                iTextSharp.text.Color.BLACK);
+                iTextSharp.text.BaseColor.Black);
 
             FontBold = new iTextSharp.text.Font(
                 BaseFont,
                 12,
                 iTextSharp.text.Font.BOLD,
-                iTextSharp.text.Color.BLACK);
+                iTextSharp.text.BaseColor.Black);
 
             FontSmall = new iTextSharp.text.Font(
                 BaseFont,
                 10,
                 iTextSharp.text.Font.NORMAL,
-                iTextSharp.text.Color.BLACK);
+                iTextSharp.text.BaseColor.Black);
         }
 
         #endregion
@@ -679,7 +679,7 @@ namespace Welronia.Fpsico.Helpers
                                 var questionCodeId = codeId;
                                 var questionText = question.Remove(0, question.IndexOf('.') + 1).Trim();
 
-                                OleDbOperationsTxtFile.InsertVariableQuestionWithAnswers(connection, studyId, questionCodeId, questionText, questionCount, languageId, variableAnswers);
+                                OleDbOperationsTxtFile.InsertVariableQuestionWithAnswers(connection, studyId, questionCodeId, questionText, (short)(questionCount - 1), languageId, variableAnswers);
                                 variableAnswers.Clear();
                             }
 

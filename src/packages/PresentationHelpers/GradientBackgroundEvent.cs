@@ -6,10 +6,10 @@ namespace Welronia.Fpsico.Helpers
     public class GradientBackgroundEvent : IPdfPCellEvent
     {
         private PdfWriter w;
-        private Color color1;
-        private Color color2;
+        private BaseColor color1;
+        private BaseColor color2;
 
-        public GradientBackgroundEvent(PdfWriter w, Color color1, Color color2)
+        public GradientBackgroundEvent(PdfWriter w, BaseColor color1, BaseColor color2)
         {
             this.w = w;
             this.color1 = color1;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Data.OleDb;
 using Welronia.Fpsico.Data;
-using Welronia.Fpsico.ReportClasses;
+using static Welronia.Fpsico.Helpers.ReportClasses;
 
 namespace Welronia.Fpsico.Helpers
 {

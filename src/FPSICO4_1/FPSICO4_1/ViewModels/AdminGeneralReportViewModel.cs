@@ -10,7 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Welronia.Fpsico.Helpers;
-using Welronia.Fpsico.Helpers.ReportClasses;
+using static Welronia.Fpsico.Helpers.ReportClasses;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;

@@ -13,9 +13,9 @@ using System.Windows;
 using System.Windows.Threading;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using static Welronia.Fpsico.ReportClasses;
+using static Welronia.Fpsico.Helpers.ReportClasses;
 using Font = iTextSharp.text.Font;
-using Color = iTextSharp.text.Color;
+using Color = iTextSharp.text.BaseColor;
 
 namespace Welronia.Fpsico.Helpers
 {
@@ -46,14 +46,14 @@ namespace Welronia.Fpsico.Helpers
         {
             rc = new ReportClasses();
             rc.BaseFont = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-            rc.FontNormal = new Font(FontFactory.GetFont("Arial", 10, Font.NORMAL, Color.BLACK));
-            rc.FontUnderline = new Font(FontFactory.GetFont("Arial", 10, Font.UNDERLINE, Color.BLACK));
-            rc.FontBold = new Font(FontFactory.GetFont("Arial", 10, Font.BOLD, Color.BLACK));
-            rc.FontSmall = new Font(rc.BaseFont, 10, Font.NORMAL, Color.BLACK);
-            rc.FontXSmall = new Font(rc.BaseFont, 8, Font.NORMAL, Color.BLACK);
-            rc.FontBig = new Font(rc.BaseFont, 16, Font.NORMAL, Color.BLACK);
-            rc.FontBigBold = new Font(rc.BaseFont, 18, Font.NORMAL, Color.BLACK);
-            rc.FontXtraSmall = new Font(FontFactory.GetFont("Arial", 4, Font.NORMAL, Color.BLACK));
+            rc.FontNormal = new Font(FontFactory.GetFont("Arial", 10, Font.NORMAL, Color.Black));
+            rc.FontUnderline = new Font(FontFactory.GetFont("Arial", 10, Font.UNDERLINE, Color.Black));
+            rc.FontBold = new Font(FontFactory.GetFont("Arial", 10, Font.BOLD, Color.Black));
+            rc.FontSmall = new Font(rc.BaseFont, 10, Font.NORMAL, Color.Black);
+            rc.FontXSmall = new Font(rc.BaseFont, 8, Font.NORMAL, Color.Black);
+            rc.FontBig = new Font(rc.BaseFont, 16, Font.NORMAL, Color.Black);
+            rc.FontBigBold = new Font(rc.BaseFont, 18, Font.NORMAL, Color.Black);
+            rc.FontXtraSmall = new Font(FontFactory.GetFont("Arial", 4, Font.NORMAL, Color.Black));
 
             ProgressProperties = progressProperties;
         }
