@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using Welronia.Fpsico.Data;
+using Welronia.Fpsico.Helpers;
 using Welronia.Fpsico.Views;
 
 namespace Welronia.Fpsico
@@ -61,6 +62,15 @@ namespace Welronia.Fpsico
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+
+            if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "fpsico.mdb"))
+            {
+                JetUtilities.CreateJetDatabase("fpsico.mdb", @"Database\fpsico-schema.sql", @"Database\fpsico-seed.sql");
+            }
+            if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "template.mdb"))
+            {
+                JetUtilities.CreateJetDatabase("template.mdb", @"Database\fpsico-schema.sql");
+            }
 
             RefreshDataContext();
 

@@ -27,8 +27,8 @@ namespace Welronia.Fpsico.Helpers
                 var restoreFileName = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".mdb");
 
                 object objJet = Activator.CreateInstance(Type.GetTypeFromProgID("JRO.JetEngine"));
-                object[] parameters = new object[] { string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password=DB_PASSWORD_PLACEHOLDER;Data source={0}; Persist Security Info=False",
-                    sourceDb), string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password=DB_PASSWORD_PLACEHOLDER;Data source={0}; Jet OLEDB:Engine Type=5", restoreFileName) };
+                object[] parameters = new object[] { string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password=" + Constants.DatabasePassword + ";Data source={0}; Persist Security Info=False",
+                    sourceDb), string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password=" + Constants.DatabasePassword + ";Data source={0}; Jet OLEDB:Engine Type=5", restoreFileName) };
                 objJet.GetType().InvokeMember("CompactDatabase", BindingFlags.InvokeMethod, null, objJet, parameters);
                 File.Delete(sourceDb);
                 File.Copy(restoreFileName, sourceDb, true);
@@ -42,6 +42,39 @@ namespace Welronia.Fpsico.Helpers
                 App.LogCurrentException(ex);
                 MessageBox.Show(String.Format("Error: {0} ", ex.Message));
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// Crea un archivo jet con la contraseña del programa y ejecuta en él las sentencias de los scripts.
+        /// </summary>
+        /// <param name="fileName">Nombre del archivo, en la carpeta del programa.</param>
+        /// <param name="scriptFiles">Scripts SQL de la carpeta del programa, una sentencia por línea.</param>
+        public static void CreateJetDatabase(string fileName, params string[] scriptFiles)
+        {
+            string connectionString = string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password={0};Data source={1};Jet OLEDB:Engine Type=5",
+                Constants.DatabasePassword, AppDomain.CurrentDomain.BaseDirectory + fileName);
+
+            object catalog = Activator.CreateInstance(Type.GetTypeFromProgID("ADOX.Catalog"));
+            object activeConnection = catalog.GetType().InvokeMember("Create", BindingFlags.InvokeMethod, null, catalog, new object[] { connectionString });
+            activeConnection.GetType().InvokeMember("Close", BindingFlags.InvokeMethod, null, activeConnection, null);
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(activeConnection);
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(catalog);
+
+            using (var connection = new System.Data.OleDb.OleDbConnection(connectionString))
+            {
+                connection.Open();
+                foreach (string scriptFile in scriptFiles)
+                {
+                    foreach (string statement in File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + scriptFile))
+                    {
+                        if (string.IsNullOrWhiteSpace(statement)) continue;
+                        using (var command = new System.Data.OleDb.OleDbCommand(statement.Trim().TrimEnd(';'), connection))
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                    }
+                }
             }
         }
     }

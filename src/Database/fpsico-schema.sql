@@ -1,0 +1,15 @@
+CREATE TABLE Language (LanguageId SHORT NOT NULL, Code TEXT(10), Description TEXT(50), CONSTRAINT PK_Language PRIMARY KEY (LanguageId));
+CREATE TABLE Study (StudyId COUNTER NOT NULL, Name TEXT(255), StudyTemplateId LONG, Population LONG, State LONG, Description MEMO, CONSTRAINT PK_Study PRIMARY KEY (StudyId));
+CREATE TABLE StudyLanguage (StudyId LONG NOT NULL, LanguageId SHORT NOT NULL, CONSTRAINT PK_StudyLanguage PRIMARY KEY (StudyId, LanguageId));
+CREATE TABLE Literal (LiteralId COUNTER NOT NULL, LanguageId SHORT, LiteralText MEMO, StudyId LONG, QuestionId LONG, AnswerId LONG, QuestionTemplateId LONG, AnswerTemplateId LONG, CONSTRAINT PK_Literal PRIMARY KEY (LiteralId));
+CREATE TABLE Question (QuestionId COUNTER NOT NULL, Code TEXT(20), [Order] SHORT, StudyId LONG, FactorId SHORT, IsVariable YESNO, QuestionTemplateId LONG, CONSTRAINT PK_Question PRIMARY KEY (QuestionId));
+CREATE TABLE Answer (AnswerId COUNTER NOT NULL, Weight SHORT, QuestionId LONG, AnswerTemplateId LONG, CONSTRAINT PK_Answer PRIMARY KEY (AnswerId));
+CREATE TABLE Survey (SurveyId COUNTER NOT NULL, Code SHORT, SurveyDate DATETIME, StudyId LONG, IsCompleted YESNO, CONSTRAINT PK_Survey PRIMARY KEY (SurveyId));
+CREATE TABLE SurveyAnswer (SurveyId LONG NOT NULL, QuestionId LONG NOT NULL, AnswerId LONG, LanguageId SHORT, CONSTRAINT PK_SurveyAnswer PRIMARY KEY (SurveyId, QuestionId));
+CREATE TABLE Parameter (ParameterName TEXT(50) NOT NULL, ParameterValue TEXT(255), CONSTRAINT PK_Parameter PRIMARY KEY (ParameterName));
+CREATE TABLE StudyTemplate (StudyTemplateId LONG NOT NULL, Description TEXT(255), CONSTRAINT PK_StudyTemplate PRIMARY KEY (StudyTemplateId));
+CREATE TABLE QuestionTemplate (QuestionTemplateId LONG NOT NULL, Code TEXT(20), [Order] SHORT, StudyTemplateId LONG, FactorId SHORT, CONSTRAINT PK_QuestionTemplate PRIMARY KEY (QuestionTemplateId));
+CREATE TABLE AnswerTemplate (AnswerTemplateId LONG NOT NULL, QuestionTemplateId LONG, Weight SHORT, CONSTRAINT PK_AnswerTemplate PRIMARY KEY (AnswerTemplateId));
+CREATE TABLE Factor (FactorId SHORT NOT NULL, Code TEXT(10), Description TEXT(255), RankFrom LONG, RankTo LONG, CONSTRAINT PK_Factor PRIMARY KEY (FactorId));
+CREATE TABLE FactorZone (FactorId SHORT NOT NULL, ZoneId SHORT NOT NULL, RankFrom LONG, RankTo LONG, CONSTRAINT PK_FactorZone PRIMARY KEY (FactorId, ZoneId));
+CREATE TABLE Zone (ZoneId SHORT NOT NULL, StudyTemplateId LONG, Description TEXT(255), Colour TEXT(20), CONSTRAINT PK_Zone PRIMARY KEY (ZoneId));
