@@ -157,13 +157,15 @@ namespace Prism.Regions
             var viewModelType = types.FirstOrDefault(t => t.Name == name + "ViewModel");
             if (viewModelType != null)
             {
-                view.DataContext = viewModelType.GetConstructor(new[] { typeof(RegionManager) }) != null
+                var viewModel = viewModelType.GetConstructor(new[] { typeof(RegionManager) }) != null
                     ? Activator.CreateInstance(viewModelType, _regionManager)
                     : Activator.CreateInstance(viewModelType);
+                // The view models make their commands in OnNavigatedTo: the view binds to them afterwards.
+                (viewModel as INavigationAware)?.OnNavigatedTo(context);
+                view.DataContext = viewModel;
             }
 
             _host.Content = view;
-            (view.DataContext as INavigationAware)?.OnNavigatedTo(context);
         }
     }
 }
