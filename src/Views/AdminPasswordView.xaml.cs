@@ -1,0 +1,28 @@
+using System.Windows;
+using System.Windows.Controls;
+using Welronia.Fpsico.Models;
+
+namespace Welronia.Fpsico.Views
+{
+    public partial class AdminPasswordView : UserControl
+    {
+        public AdminPasswordView()
+        {
+            InitializeComponent();
+            OnPasswordChanged(this, null);
+        }
+
+        /// <summary>
+        /// ChangeCommand recibe las tres contraseñas como las guarda la tabla Parameter.
+        /// </summary>
+        private void OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ChangeButton.CommandParameter = new AdminPasswordModel
+            {
+                Previous = PasswordHash.Compute(Previous.Password),
+                New1 = PasswordHash.Compute(New1.Password),
+                New2 = PasswordHash.Compute(New2.Password)
+            };
+        }
+    }
+}
