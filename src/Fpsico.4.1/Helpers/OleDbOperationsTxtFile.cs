@@ -16,26 +16,14 @@ namespace Welronia.Fpsico.Helpers
         /// </summary>
         public static int InsertStudy(OleDbConnection connection, string name, int studyTemplateId, StudyState state)
         {
-            using (OleDbCommand command = new OleDbCommand("INSERT INTO Study (Name, StudyTemplateId, Population, State, Description) VALUES (?, ?, ?, ?, ?)", connection))
-            {
-                command.Parameters.AddWithValue("@Name", name);
-                command.Parameters.AddWithValue("@StudyTemplateId", studyTemplateId);
-                command.Parameters.AddWithValue("@Population", 0);
-                command.Parameters.AddWithValue("@State", (int)state);
-                command.Parameters.AddWithValue("@Description", string.Empty);
-                command.ExecuteNonQuery();
-            }
+            Execute(connection, "INSERT INTO Study (Name, StudyTemplateId, Population, State, Description) VALUES (?, ?, ?, ?, ?)",
+                name, studyTemplateId, 0, (int)state, string.Empty);
             return GetIdentity(connection);
         }
 
         public static void InsertStudyLanguage(OleDbConnection connection, int studyId, short languageId)
         {
-            using (OleDbCommand command = new OleDbCommand("INSERT INTO StudyLanguage (StudyId, LanguageId) VALUES (?, ?)", connection))
-            {
-                command.Parameters.AddWithValue("@StudyId", studyId);
-                command.Parameters.AddWithValue("@LanguageId", languageId);
-                command.ExecuteNonQuery();
-            }
+            Execute(connection, "INSERT INTO StudyLanguage (StudyId, LanguageId) VALUES (?, ?)", studyId, languageId);
         }
 
         /// <summary>
@@ -43,25 +31,16 @@ namespace Welronia.Fpsico.Helpers
         /// </summary>
         public static void GenerateFixedQuestionsWithAnswers(OleDbConnection connection, int studyId, int studyTemplateId)
         {
-            using (OleDbCommand command = new OleDbCommand(
+            Execute(connection,
                 "INSERT INTO Question (Code, [Order], StudyId, FactorId, IsVariable, QuestionTemplateId) " +
                 "SELECT Code, [Order], ?, FactorId, False, QuestionTemplateId FROM QuestionTemplate " +
-                "WHERE StudyTemplateId = ? ORDER BY [Order]", connection))
-            {
-                command.Parameters.AddWithValue("@StudyId", studyId);
-                command.Parameters.AddWithValue("@StudyTemplateId", studyTemplateId);
-                command.ExecuteNonQuery();
-            }
+                "WHERE StudyTemplateId = ? ORDER BY [Order]", studyId, studyTemplateId);
 
-            using (OleDbCommand command = new OleDbCommand(
+            Execute(connection,
                 "INSERT INTO Answer (Weight, QuestionId, AnswerTemplateId) " +
                 "SELECT AnswerTemplate.Weight, Question.QuestionId, AnswerTemplate.AnswerTemplateId " +
                 "FROM AnswerTemplate INNER JOIN Question ON AnswerTemplate.QuestionTemplateId = Question.QuestionTemplateId " +
-                "WHERE Question.StudyId = ? ORDER BY AnswerTemplate.AnswerTemplateId", connection))
-            {
-                command.Parameters.AddWithValue("@StudyId", studyId);
-                command.ExecuteNonQuery();
-            }
+                "WHERE Question.StudyId = ? ORDER BY AnswerTemplate.AnswerTemplateId", studyId);
         }
 
         /// <summary>
@@ -69,26 +48,16 @@ namespace Welronia.Fpsico.Helpers
         /// </summary>
         public static void GenerateFixedQuestionsAndAnswersLiterals(OleDbConnection connection, int studyId, short languageId)
         {
-            using (OleDbCommand command = new OleDbCommand(
+            Execute(connection,
                 "INSERT INTO Literal (LanguageId, LiteralText, QuestionId) " +
                 "SELECT l.LanguageId, l.LiteralText, q.QuestionId FROM Question q INNER JOIN Literal l ON q.QuestionTemplateId = l.QuestionTemplateId " +
-                "WHERE q.StudyId = ? AND l.LanguageId = ?", connection))
-            {
-                command.Parameters.AddWithValue("@StudyId", studyId);
-                command.Parameters.AddWithValue("@LanguageId", languageId);
-                command.ExecuteNonQuery();
-            }
+                "WHERE q.StudyId = ? AND l.LanguageId = ?", studyId, languageId);
 
-            using (OleDbCommand command = new OleDbCommand(
+            Execute(connection,
                 "INSERT INTO Literal (LanguageId, LiteralText, AnswerId) " +
                 "SELECT l.LanguageId, l.LiteralText, a.AnswerId FROM (Answer a INNER JOIN Question q ON a.QuestionId = q.QuestionId) " +
                 "INNER JOIN Literal l ON a.AnswerTemplateId = l.AnswerTemplateId " +
-                "WHERE q.StudyId = ? AND l.LanguageId = ?", connection))
-            {
-                command.Parameters.AddWithValue("@StudyId", studyId);
-                command.Parameters.AddWithValue("@LanguageId", languageId);
-                command.ExecuteNonQuery();
-            }
+                "WHERE q.StudyId = ? AND l.LanguageId = ?", studyId, languageId);
         }
 
         /// <summary>
@@ -96,24 +65,13 @@ namespace Welronia.Fpsico.Helpers
         /// </summary>
         public static void InsertVariableQuestionWithAnswers(OleDbConnection connection, int studyId, string code, string text, short order, short languageId, List<string> answers)
         {
-            using (OleDbCommand command = new OleDbCommand("INSERT INTO Question (Code, [Order], StudyId, IsVariable) VALUES (?, ?, ?, ?)", connection))
-            {
-                command.Parameters.AddWithValue("@Code", code);
-                command.Parameters.AddWithValue("@Order", order);
-                command.Parameters.AddWithValue("@StudyId", studyId);
-                command.Parameters.AddWithValue("@IsVariable", true);
-                command.ExecuteNonQuery();
-            }
+            Execute(connection, "INSERT INTO Question (Code, [Order], StudyId, IsVariable) VALUES (?, ?, ?, ?)", code, order, studyId, true);
             int questionId = GetIdentity(connection);
             InsertLiteral(connection, "QuestionId", questionId, languageId, text);
 
             foreach (string answer in answers)
             {
-                using (OleDbCommand command = new OleDbCommand("INSERT INTO Answer (QuestionId) VALUES (?)", connection))
-                {
-                    command.Parameters.AddWithValue("@QuestionId", questionId);
-                    command.ExecuteNonQuery();
-                }
+                Execute(connection, "INSERT INTO Answer (QuestionId) VALUES (?)", questionId);
                 InsertLiteral(connection, "AnswerId", GetIdentity(connection), languageId, answer.Trim());
             }
         }
@@ -123,13 +81,7 @@ namespace Welronia.Fpsico.Helpers
         /// </summary>
         public static int InsertSurvey(OleDbConnection connection, int studyId, DateTime surveyDate)
         {
-            using (OleDbCommand command = new OleDbCommand("INSERT INTO Survey (SurveyDate, StudyId, IsCompleted) VALUES (?, ?, ?)", connection))
-            {
-                command.Parameters.Add("@SurveyDate", OleDbType.Date).Value = surveyDate;
-                command.Parameters.AddWithValue("@StudyId", studyId);
-                command.Parameters.AddWithValue("@IsCompleted", true);
-                command.ExecuteNonQuery();
-            }
+            Execute(connection, "INSERT INTO Survey (SurveyDate, StudyId, IsCompleted) VALUES (?, ?, ?)", surveyDate, studyId, true);
             return GetIdentity(connection);
         }
 
@@ -165,20 +117,28 @@ namespace Welronia.Fpsico.Helpers
 
         public static void DeleteSurveyAnswers2(OleDbConnection connection, int surveyId)
         {
-            using (OleDbCommand command = new OleDbCommand("DELETE FROM SurveyAnswer WHERE SurveyId = ?", connection))
-            {
-                command.Parameters.AddWithValue("@SurveyId", surveyId);
-                command.ExecuteNonQuery();
-            }
+            Execute(connection, "DELETE FROM SurveyAnswer WHERE SurveyId = ?", surveyId);
         }
 
         private static void InsertLiteral(OleDbConnection connection, string ownerColumn, int ownerId, short languageId, string text)
         {
-            using (OleDbCommand command = new OleDbCommand("INSERT INTO Literal (LanguageId, LiteralText, " + ownerColumn + ") VALUES (?, ?, ?)", connection))
+            Execute(connection, "INSERT INTO Literal (LanguageId, LiteralText, " + ownerColumn + ") VALUES (?, ?, ?)", languageId, text, ownerId);
+        }
+
+        /// <summary>
+        /// Runs a statement with positional parameters (dates as OleDbType.Date, as Jet takes them).
+        /// </summary>
+        private static void Execute(OleDbConnection connection, string sql, params object[] values)
+        {
+            using (OleDbCommand command = new OleDbCommand(sql, connection))
             {
-                command.Parameters.AddWithValue("@LanguageId", languageId);
-                command.Parameters.AddWithValue("@LiteralText", text);
-                command.Parameters.AddWithValue("@" + ownerColumn, ownerId);
+                foreach (object value in values)
+                {
+                    if (value is DateTime)
+                        command.Parameters.Add("?", OleDbType.Date).Value = value;
+                    else
+                        command.Parameters.AddWithValue("?", value);
+                }
                 command.ExecuteNonQuery();
             }
         }
