@@ -52,8 +52,8 @@ namespace Welronia.Fpsico.Helpers
         /// <param name="scriptFiles">Scripts SQL de la carpeta del programa, una sentencia por línea.</param>
         public static void CreateJetDatabase(string fileName, params string[] scriptFiles)
         {
-            string connectionString = string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password={0};Data source={1};Jet OLEDB:Engine Type=5",
-                Constants.DatabasePassword, AppDomain.CurrentDomain.BaseDirectory + fileName);
+            string connectionString = Constants.GetConnectionstring(App.Current.CurrentProvider, Path.GetFileNameWithoutExtension(fileName)) +
+                ";Jet OLEDB:Engine Type=5";
 
             object catalog = Activator.CreateInstance(Type.GetTypeFromProgID("ADOX.Catalog"));
             object activeConnection = catalog.GetType().InvokeMember("Create", BindingFlags.InvokeMethod, null, catalog, new object[] { connectionString });
