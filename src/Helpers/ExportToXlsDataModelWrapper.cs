@@ -15,6 +15,14 @@ namespace Welronia.Fpsico.Helpers
             var questions = db.Questions.Where(x => x.StudyId == studyId)
                 .OrderByDescending(x => x.IsVariable).ThenBy(x => x.Order).ToList();
 
+            // Los textos de las respuestas y las respuestas de los cuestionarios se leen de una vez, no cuestionario a cuestionario.
+            var answerTexts = (from answer in db.Answers
+                               join literal in db.Literals on (int?)answer.AnswerId equals literal.AnswerId
+                               where answer.Question.StudyId == studyId && literal.LanguageId == languageId
+                               select new { answer.AnswerId, literal.LiteralText }).ToList()
+                              .GroupBy(x => x.AnswerId).ToDictionary(x => x.Key, x => x.First().LiteralText);
+            var surveyAnswers = db.SurveyAnswers.Where(x => x.Survey.StudyId == studyId).ToList().ToLookup(x => x.SurveyId);
+
             var table = Tables.Add("Datos");
             foreach (var question in questions)
             {
@@ -24,12 +32,13 @@ namespace Welronia.Fpsico.Helpers
             foreach (var survey in db.Surveys.Where(x => x.StudyId == studyId).OrderBy(x => x.SurveyId).ToList())
             {
                 var row = table.NewRow();
-                foreach (var surveyAnswer in survey.SurveyAnswers)
+                foreach (var surveyAnswer in surveyAnswers[survey.SurveyId])
                 {
                     var question = questions.FirstOrDefault(x => x.QuestionId == surveyAnswer.QuestionId);
                     if (question != null)
                     {
-                        row[question.Code] = surveyAnswer.Answer?.Literals.FirstOrDefault(x => x.LanguageId == languageId)?.LiteralText;
+                        answerTexts.TryGetValue(surveyAnswer.AnswerId, out string text);
+                        row[question.Code] = text;
                     }
                 }
                 table.Rows.Add(row);
