@@ -72,6 +72,8 @@ namespace Welronia.Fpsico
                 JetUtilities.CreateJetDatabase("template.mdb", @"Database\fpsico-schema.sql");
             }
 
+            // El proveedor Jet consulta por defecto MSysAccessStorage, tabla que solo tienen los .accdb
+            Type.GetType("JetEntityFrameworkProvider.JetConnection, JetEntityFrameworkProvider")?.GetField("DUAL")?.SetValue(null, "(SELECT COUNT(*) FROM [Language])");
             RefreshDataContext();
 
             var shell = new Shell();

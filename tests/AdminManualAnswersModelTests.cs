@@ -47,8 +47,9 @@ namespace Welronia.Fpsico.Tests
                 cell.Value = 2;
             fixedModel.Rows[0].Cells[2].Value = 5;
             variable.Rows[1].Cells[0].Value = 0;
+            variable.Rows[1].Cells[1].Value = -1;
 
-            Assert.Equal(new[] { "V10", "F1" }, AdminManualAnswersModel.ValidateSurvey(study, variable, fixedModel));
+            Assert.Equal(new[] { "V10", "V11", "F1" }, AdminManualAnswersModel.ValidateSurvey(study, variable, fixedModel));
             Assert.True(variable.GetIsCompleted());
 
             variable.Rows[0].Cells[3].Value = null;

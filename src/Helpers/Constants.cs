@@ -23,7 +23,7 @@ namespace Welronia.Fpsico.Helpers
 
         public static string GetConnectionstring(string provider, string name)
         {
-            return string.Format("Provider={0};Data Source={1}{2}.mdb;Jet OLEDB:Database Password={3}",
+            return string.Format("Provider={0};Data Source={1}{2}.mdb;Jet OLEDB:Database Password={3};OLE DB Services=-4",
                 provider, AppDomain.CurrentDomain.BaseDirectory, name, DatabasePassword);
         }
     }

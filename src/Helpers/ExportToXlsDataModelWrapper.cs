@@ -12,7 +12,7 @@ namespace Welronia.Fpsico.Helpers
         public ExportToXlsDataModelWrapper(int languageId, int studyId)
         {
             var db = App.Current.DB;
-            var questions = db.Questions.Where(x => x.StudyId == studyId)
+            var questions = db.Questions.Where(x => x.StudyId == studyId).ToList()
                 .OrderByDescending(x => x.IsVariable).ThenBy(x => x.Order).ToList();
 
             // Los textos de las respuestas y las respuestas de los cuestionarios se leen de una vez, no cuestionario a cuestionario.

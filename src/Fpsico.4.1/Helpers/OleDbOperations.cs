@@ -1140,7 +1140,7 @@ namespace Welronia.Fpsico.Helpers
                         while (copyAnswerReader.Read())
                         {
                             answerTemplateId.Value = copyAnswerReader.GetInt32(0);
-                            weight.Value = copyAnswerReader.IsDBNull(1) ? new short?() : copyAnswerReader.GetInt16(1);
+                            weight.Value = copyAnswerReader.IsDBNull(1) ? (object)DBNull.Value : copyAnswerReader.GetInt16(1);
                             questionId.Value = copyAnswerReader.GetInt32(2);
                             answerCommand.ExecuteNonQuery();
                         }
