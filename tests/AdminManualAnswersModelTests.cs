@@ -45,7 +45,10 @@ namespace Welronia.Fpsico.Tests
 
             foreach (var cell in variable.Rows.Concat(fixedModel.Rows).SelectMany(r => r.Cells).Where(c => !c.IsHeader))
                 cell.Value = 2;
+            int errorsChanged = 0;
+            fixedModel.Rows[0].Cells[2].ErrorsChanged += (sender, e) => errorsChanged++;
             fixedModel.Rows[0].Cells[2].Value = 5;
+            Assert.Equal(1, errorsChanged);
             variable.Rows[1].Cells[0].Value = 0;
             variable.Rows[1].Cells[1].Value = -1;
 

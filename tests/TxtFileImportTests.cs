@@ -11,6 +11,7 @@ namespace Welronia.Fpsico.Tests
         [Theory]
         [InlineData(Questions + "\"01/02/2020 10:30:00\",\"12\",\"1234\"\n\"\",\"2(10)\",\"4321\"\n", 2)]
         [InlineData(">Hombre\n1. ¿Sexo?\n>Mujer\n***\n\"\",\"1\",\"1234\"\n", -1)]
+        [InlineData("1. ¿Sexo?\n>Hombre\n>Mujer\n", -1)]
         [InlineData(Questions + "\"01/02/2020 10:30:00\",\"123\",\"1234\"\n", -1)]
         [InlineData(Questions + "\"01/02/2020 10:30:00\",\"12\",\"123\"\n", -1)]
         [InlineData(Questions + "\"2020-02-01\",\"12\",\"1234\"\n", -1)]

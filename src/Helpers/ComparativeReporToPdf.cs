@@ -560,7 +560,7 @@ namespace Welronia.Fpsico.Helpers
                     var lPreguntasNoParcial = dt.Count(x => x.Code == factor2 && x.AU == all && (x.ZoneId == 3 || x.ZoneId == 4));
                     var lPreguntasTotalP = double.Parse((lPreguntasTotal > 0) ? Math.Round(Decimal.Divide(lPreguntasParcial * 100, lPreguntasTotal), 1).ToString() : "0");
                     var lPreguntasTotalN = double.Parse((lPreguntasTotal > 0) ? Math.Round(Decimal.Divide(lPreguntasNoParcial * 100, lPreguntasTotal), 1).ToString() : "0");
-                    var lPorcentaje = lPreguntasTotalP >= lPreguntasTotalN ? lPreguntasTotalP : lPreguntasTotalN;
+                    var lPorcentaje = lPreguntasTotalN;
                     var cellFactores = new PdfPCell(new Phrase(lPorcentaje.ToString() + "%", rc.FontNormal));
                     if (lPreguntasTotalP > lPreguntasTotalN)
                     {
@@ -575,7 +575,7 @@ namespace Welronia.Fpsico.Helpers
                         cellFactores.BackgroundColor = new Color(ColorTranslator.FromHtml("#A6A6A6"));
                     }
 
-                    if (lPorcentaje == 0)
+                    if (lPreguntasTotal == 0)
                     {
                         cellFactores.BackgroundColor = new Color(ColorTranslator.FromHtml("#FFFFFF"));
                     }

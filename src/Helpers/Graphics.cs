@@ -867,7 +867,7 @@ namespace Welronia.Fpsico.Helpers
                         int iFactorMillora = lComparativoResumen.Count(x => x.Code == factor && x.AU == AU && (x.ZoneId == 3 || x.ZoneId == 4));
                         int value1 = int.Parse(iFactorTotal > 0 ? decimal.Round(decimal.Divide(iFactorRisc * 100, iFactorTotal), 0).ToString() : "0");
                         int value2 = int.Parse(iFactorTotal > 0 ? decimal.Round(decimal.Divide(iFactorMillora * 100, iFactorTotal), 0).ToString() : "0");
-                        lBarras.Add(new ListBar2(factor, ((value1 > value2) ? value1 : value2), ((value1 > value2) ? "LGrey" : "DGrey")));
+                        lBarras.Add(new ListBar2(factor, value2, ((value1 > value2) ? "LGrey" : "DGrey")));
                     }
 
                     lBitmaps.Add(createGraphic_HrzBar2(lBarras, AU, width));

@@ -698,6 +698,7 @@ namespace Welronia.Fpsico.Helpers
 
             long lastInsertedId = lastProcessedId;
             long startFromId = -1;
+            long? failedFromId = null;
             bool success = false;
             while (!success)
             {
@@ -930,6 +931,10 @@ namespace Welronia.Fpsico.Helpers
                     destConnection.Open();
                     OleDbCommand deleteCommand = new OleDbCommand("DELETE * FROM Survey WHERE Surveyid > " + lastInsertedId, destConnection);
                     deleteCommand.ExecuteNonQuery();
+                    new OleDbCommand("DELETE * FROM SurveyAnswer WHERE SurveyId > " + lastInsertedId, destConnection).ExecuteNonQuery();
+                    //Retry only if the import went on since the last error
+                    if (failedFromId == startFromId) throw;
+                    failedFromId = startFromId;
                 }
                 finally
                 {

@@ -71,7 +71,7 @@ namespace Welronia.Fpsico.Helpers
 
         #region Methods
 
-        public void Generate(int studyId, string path, int languageId)
+        public bool Generate(int studyId, string path, int languageId)
         {
             this.Language = App.Current.DB.Languages.First(x => x.LanguageId == languageId);
             this.ResourceDictionary = new System.Windows.ResourceDictionary();
@@ -146,6 +146,7 @@ namespace Welronia.Fpsico.Helpers
                 {
                     App.LogCurrentException(ex);
                 }
+                return true;
             }
             catch (Exception ex)
             {
@@ -160,6 +161,7 @@ namespace Welronia.Fpsico.Helpers
                 {
                     System.Windows.MessageBox.Show((string)System.Windows.Application.Current.FindResource("GeneratePDFError"), (string)System.Windows.Application.Current.FindResource("MBoxTitleGeneratePDF"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 }
+                return false;
             }
         }
 
@@ -591,7 +593,7 @@ namespace Welronia.Fpsico.Helpers
                 string currLine;
                 short questionsCount = 0;
 
-                while (!(currLine = sr.ReadLine()).Contains("***"))
+                while (!((currLine = sr.ReadLine())?.Contains("***") ?? false))
                 {
                     LineType lineType = GetLineType(currLine);
 

@@ -808,7 +808,7 @@ namespace Welronia.Fpsico.Helpers
 
                 double answersPercent = (double) (double)lstPreguntasPesadas.Sum(x => decimal.Round((decimal)(x.Count * 100) / iSurveys, 1));
 
-                int idLastAnswer = lstPreguntasPesadas.Last(x => x.Count != 0).AnswerId;
+                int idLastAnswer = lstPreguntasPesadas.LastOrDefault(x => x.Count != 0)?.AnswerId ?? 0;
                 double missingPerc = Math.Round(100f - answersPercent, 1);
 
                 foreach (PreguntasPorFactor ppf in lstPreguntasPesadas.OrderBy(x => x.AnswerTemplateId))
