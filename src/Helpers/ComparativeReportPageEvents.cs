@@ -7,7 +7,7 @@ using iTextSharp.text.pdf;
 
 namespace Welronia.Fpsico.Helpers
 {
-	public class PageEvents3 : PdfPageEventHelper
+	public class ComparativeReportPageEvents : PdfPageEventHelper
 	{
 		private ComparativeReportToPdf _parent;
 		private PdfContentByte _cb;
@@ -23,7 +23,7 @@ namespace Welronia.Fpsico.Helpers
 		public const int footerLengthFirstLine = 40;
 
 
-		public PageEvents3(ComparativeReportToPdf parent)
+		public ComparativeReportPageEvents(ComparativeReportToPdf parent)
 		{
 			_parent = parent;
 			string uri = String.Format("pack://application:,,,/{0};component/Images/Logo_SELNELIX.png",

@@ -127,14 +127,14 @@ namespace Welronia.Fpsico.Helpers
                         PdfWriter writer = PdfWriter.GetInstance(documentPart1, fs2);
                         var reader = new PdfReader(localTemplatepathFile);
                         numPaginas = reader.NumberOfPages;
-                        var p3 = new PageEvents3(this);
-                        p3.numPagesPart1 = reader.NumberOfPages;
-                        p3.sTitle = sUaName;
-                        p3.sSubTitle = sUaName;
-                        p3.sFileName = Path.GetFileNameWithoutExtension(sFileName);
+                        var pageEvents = new ComparativeReportPageEvents(this);
+                        pageEvents.numPagesPart1 = reader.NumberOfPages;
+                        pageEvents.sTitle = sUaName;
+                        pageEvents.sSubTitle = sUaName;
+                        pageEvents.sFileName = Path.GetFileNameWithoutExtension(sFileName);
                         reader.Close();
 
-                        writer.PageEvent = p3;
+                        writer.PageEvent = pageEvents;
 
                         documentPart1.Open();
 
@@ -845,10 +845,10 @@ namespace Welronia.Fpsico.Helpers
                 }
                 table.SetWidths(lWidth);
                 table.TotalWidth = 410;
-                rc.SetCell2(ref table, "", 0, cellPadding, rc.FontXSmall, 1, 1);
+                rc.SetCell(ref table, "", 0, cellPadding, rc.FontXSmall, 1, 1);
                 foreach (string AU in lAU)
                 {
-                    rc.SetCell2(ref table, AU, 1, cellPadding, rc.FontXSmall, 1, 1);
+                    rc.SetCell(ref table, AU, 1, cellPadding, rc.FontXSmall, 1, 1);
                 }
                 var lDatosPreguntasPorRespuestaXY = lRespuestaPorPregunta.OrderBy(x => x.AnswerTemplateId).Select(x => x.Respuesta).Distinct().ToList();
                 var data = new List<List<double>>();
@@ -918,12 +918,12 @@ namespace Welronia.Fpsico.Helpers
                 var p = 0;
                 foreach (var model in lDatosPreguntasPorRespuestaXY)
                 {
-                    rc.SetCell2(ref table, model, 1, cellPadding, rc.FontXSmall, 1, 1);
+                    rc.SetCell(ref table, model, 1, cellPadding, rc.FontXSmall, 1, 1);
                     var q = 0;
 
                     foreach (var model2 in lAU)
                     {
-                        rc.SetCell2(ref table, dataPercentB2[q][p].ToString() + " %", 1, cellPadding, rc.FontXSmall, 1, 1);
+                        rc.SetCell(ref table, dataPercentB2[q][p].ToString() + " %", 1, cellPadding, rc.FontXSmall, 1, 1);
                         q++;
                     }
                     p++;

@@ -13,7 +13,7 @@ namespace Welronia.Fpsico.Helpers
     // Sólo se incluye en la cabecera el logotipo del SELNELIX y la paginación,
     // mientras que en el pie el estudio y la unidad de análisis
     // Tema: iTextSharp
-    public class PageEvents2 : PdfPageEventHelper
+    public class GeneralReportPageEvents : PdfPageEventHelper
     {
         private readonly GeneralReportToPdf _parent;
 
@@ -33,7 +33,7 @@ namespace Welronia.Fpsico.Helpers
         private PdfTemplate _footerTemplate;
 
         // Constructor
-        public PageEvents2(GeneralReportToPdf parent)
+        public GeneralReportPageEvents(GeneralReportToPdf parent)
         {
             // Se establece el tipo de letra (Helvetica) a emplear en el documento
             rc = new ReportClasses {BaseFont = BaseFont.CreateFont("Helvetica", "Cp1252", false)};

@@ -141,7 +141,7 @@ namespace Welronia.Fpsico.Helpers
 
                         PaginasTotales = reader.NumberOfPages;
 
-                        PageEvents2 page2 = new PageEvents2(this)
+                        GeneralReportPageEvents pageEvents = new GeneralReportPageEvents(this)
                         {
                             numPagesPart1 = reader.NumberOfPages,
                             sTitle = sFilterText,
@@ -149,7 +149,7 @@ namespace Welronia.Fpsico.Helpers
                         };
                         reader.Close();
 
-                        writer.PageEvent = page2;
+                        writer.PageEvent = pageEvents;
 
                         document.Open();
 

@@ -89,7 +89,7 @@ namespace Welronia.Fpsico.Helpers
         /// Inserts the answers of a survey: the n-th number is the position (from 1) of the chosen answer of the n-th
         /// question, in the order the survey shows them.
         /// </summary>
-        public static void InsertSurveyAnswers2(OleDbConnection connection, Study study, int surveyId, List<int> answerNumbers, List<Question> questions)
+        public static void InsertSurveyAnswers(OleDbConnection connection, Study study, int surveyId, List<int> answerNumbers, List<Question> questions)
         {
             var orderedQuestions = questions.OrderBy(x => x.Order).ToList();
             short? languageId = study.Languages.FirstOrDefault()?.LanguageId;
@@ -115,7 +115,7 @@ namespace Welronia.Fpsico.Helpers
             }
         }
 
-        public static void DeleteSurveyAnswers2(OleDbConnection connection, int surveyId)
+        public static void DeleteSurveyAnswers(OleDbConnection connection, int surveyId)
         {
             Execute(connection, "DELETE FROM SurveyAnswer WHERE SurveyId = ?", surveyId);
         }

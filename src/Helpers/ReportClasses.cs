@@ -654,7 +654,7 @@ namespace Welronia.Fpsico.Helpers
         /// <seealso cref="Phrase"/> 
         /// <seealso cref="PdfCell"/> 
         /// <seealso cref="PdfPTable" />
-        public void SetCell2(ref PdfPTable table, string text, int borderWidth, int padding, Font font, int colSpan = 1, int alignment = Element.ALIGN_CENTER)
+        public void SetCell(ref PdfPTable table, string text, int borderWidth, int padding, Font font, int colSpan = 1, int alignment = Element.ALIGN_CENTER)
         {
             PdfPCell cell = new PdfPCell(new Phrase(text, font)) { BorderWidth = borderWidth, BorderColor = iTextSharp.text.BaseColor.Black, Padding = padding, Colspan = colSpan, HorizontalAlignment = alignment };
             table.AddCell(cell);

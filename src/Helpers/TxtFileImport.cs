@@ -208,8 +208,8 @@ namespace Welronia.Fpsico.Helpers
 
                             try
                             {
-                                OleDbOperationsTxtFile.InsertSurveyAnswers2(connection, study, surveyId, fixedSurveyAnswersList, fixedQuestions);
-                                OleDbOperationsTxtFile.InsertSurveyAnswers2(connection, study, surveyId, variableSurveyAnswersList, variableQuestions);
+                                OleDbOperationsTxtFile.InsertSurveyAnswers(connection, study, surveyId, fixedSurveyAnswersList, fixedQuestions);
+                                OleDbOperationsTxtFile.InsertSurveyAnswers(connection, study, surveyId, variableSurveyAnswersList, variableQuestions);
 
                                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                                 {
@@ -223,9 +223,9 @@ namespace Welronia.Fpsico.Helpers
                                 connection.Close();
                                 JetUtilities.CompactJetDatabase("fpsico.mdb");
                                 connection.Open();
-                                OleDbOperationsTxtFile.DeleteSurveyAnswers2(connection, surveyId);
-                                OleDbOperationsTxtFile.InsertSurveyAnswers2(connection, study, surveyId, fixedSurveyAnswersList, fixedQuestions);
-                                OleDbOperationsTxtFile.InsertSurveyAnswers2(connection, study, surveyId, variableSurveyAnswersList, variableQuestions);
+                                OleDbOperationsTxtFile.DeleteSurveyAnswers(connection, surveyId);
+                                OleDbOperationsTxtFile.InsertSurveyAnswers(connection, study, surveyId, fixedSurveyAnswersList, fixedQuestions);
+                                OleDbOperationsTxtFile.InsertSurveyAnswers(connection, study, surveyId, variableSurveyAnswersList, variableQuestions);
                             }
 
                             surveyCounter++;

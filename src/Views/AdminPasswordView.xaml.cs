@@ -20,8 +20,8 @@ namespace Welronia.Fpsico.Views
             ChangeButton.CommandParameter = new AdminPasswordModel
             {
                 Previous = PasswordHash.Compute(Previous.Password),
-                New1 = PasswordHash.Compute(New1.Password),
-                New2 = PasswordHash.Compute(New2.Password)
+                New = PasswordHash.Compute(New.Password),
+                Repeated = PasswordHash.Compute(Repeated.Password)
             };
         }
     }
