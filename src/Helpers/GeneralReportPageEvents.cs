@@ -40,10 +40,10 @@ namespace Welronia.Fpsico.Helpers
 
             // Se coge el logotipo que encabezará a cada página
             _parent = parent;
-            string resourcePath2 =
+            string resourcePath =
                 $@"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name
                     };component/Images/{"Logo_SELNELIX.png"}";
-            _logo = rc.GetImage(resourcePath2);
+            _logo = rc.GetImage(resourcePath);
         }
 
         public override void OnOpenDocument(PdfWriter
@@ -77,14 +77,14 @@ namespace Welronia.Fpsico.Helpers
 
             //Insertamos el literal "Página X de Y"
             //Aquí es donde se produce la llamada al fichero de recursos con los literales.
-            string phaseDescription = string.Format(
+            string pageXofY = string.Format(
                 (string) _parent.ResourceDictionary["PrintedSurveyPaging"], (writer.PageNumber + numPagesPart1));
-            float ystringwidth = rc.BaseFont.GetWidthPoint(phaseDescription, 10);
+            float sizePageXofY = rc.BaseFont.GetWidthPoint(pageXofY, 10);
             _cb.BeginText();
             _cb.SetFontAndSize(rc.BaseFont, 10);
-            _cb.SetTextMatrix(document.PageSize.GetRight(83 + ystringwidth + 12),
+            _cb.SetTextMatrix(document.PageSize.GetRight(83 + sizePageXofY + 12),
                 document.PageSize.GetTop(80 - table.TotalHeight + 8));
-            _cb.ShowText(phaseDescription);
+            _cb.ShowText(pageXofY);
             _cb.EndText();
 
             //Aquí insertamos el total de páginas

@@ -66,7 +66,7 @@ namespace Welronia.Fpsico.Helpers
                                 destState = (StudyState)readCommandReader["State"];
 
                                 string studyName = (string)readCommandReader["Name"];
-                                StudyState answerState = StudyState.Importing;
+                                StudyState initialState = StudyState.Importing;
                                 if (allowModifyDest)
                                 {
                                     studyName = studyName + " (Copia)";
@@ -75,7 +75,7 @@ namespace Welronia.Fpsico.Helpers
                                 insertCommand.Parameters.AddWithValue("@StudyTemplateId", readCommandReader["StudyTemplateId"]);
                                 studyPopulation = int.Parse(readCommandReader["Population"].ToString());
                                 insertCommand.Parameters.AddWithValue("@Population", readCommandReader["Population"]);
-                                insertCommand.Parameters.AddWithValue("@State", answerState);
+                                insertCommand.Parameters.AddWithValue("@State", initialState);
                                 insertCommand.Parameters.AddWithValue("@Description", readCommandReader["Description"]);
 
                                 insertCommand.ExecuteNonQuery();
@@ -580,7 +580,7 @@ namespace Welronia.Fpsico.Helpers
                                     using (OleDbCommand literalTextCommand2 = new OleDbCommand("SELECT LiteralText FROM Literal WHERE QuestionId = " + destQuestionId, destConnection))
                                     {
                                         OleDbDataReader literalTextCommandReader1 = literalTextCommand1.ExecuteReader();
-                                        OleDbDataReader literalRextCommandReader2 = literalTextCommand2.ExecuteReader();
+                                        OleDbDataReader literalTextCommandReader2 = literalTextCommand2.ExecuteReader();
 
                                         List<string> sourceLiteralText = new List<string>();
                                         List<string> destLiteralText = new List<string>();
@@ -589,9 +589,9 @@ namespace Welronia.Fpsico.Helpers
                                         {
                                             sourceLiteralText.Add((string)literalTextCommandReader1["LiteralText"]);
                                         }
-                                        while (literalRextCommandReader2.Read())
+                                        while (literalTextCommandReader2.Read())
                                         {
-                                            destLiteralText.Add((string)literalRextCommandReader2["LiteralText"]);
+                                            destLiteralText.Add((string)literalTextCommandReader2["LiteralText"]);
                                         }
 
                                         foreach (string literal in sourceLiteralText)
@@ -757,16 +757,16 @@ namespace Welronia.Fpsico.Helpers
 
                                 OleDbDataReader readCommandReader = readCommand.ExecuteReader();
 
-                                int tempValue=0;
+                                int surveyCount=0;
                                 using (OleDbCommand readCounterCommand = new OleDbCommand("SELECT count(SurveyId) FROM Survey WHERE StudyId = @StudyId;", sourceConnection))
                                 {
                                     readCounterCommand.Parameters.AddWithValue("@StudyId", sourceStudyId);
-                                    tempValue=(int)readCounterCommand.ExecuteScalar();
+                                    surveyCount=(int)readCounterCommand.ExecuteScalar();
                                 }
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
                                     progressProperties.ProgressMessage = "Importando registros:";
-                                    progressProperties.EndValue = tempValue;
+                                    progressProperties.EndValue = surveyCount;
                                     progressProperties.ShowProgress = true;
                                 }, DispatcherPriority.Send);
                                 
@@ -903,7 +903,7 @@ namespace Welronia.Fpsico.Helpers
                                     
                                     Application.Current.Dispatcher.Invoke(() =>
                                     {
-                                        progressProperties.EndValue = tempValue;
+                                        progressProperties.EndValue = surveyCount;
                                         progressProperties.StartingValue ++;
 
                                     }, DispatcherPriority.Send);
@@ -1190,15 +1190,15 @@ namespace Welronia.Fpsico.Helpers
                         readCommand.Parameters.AddWithValue("@StudyId", studyId);
                         readCommand.Parameters.AddWithValue("@LanguageId", languageId);
 
-                        OleDbDataReader readThread = readCommand.ExecuteReader();
-                        while (readThread.Read())
+                        OleDbDataReader readCommandReader = readCommand.ExecuteReader();
+                        while (readCommandReader.Read())
                         {
                             newLanguageId.Value = languageId;
-                            newLiteralText.Value = readThread["LiteralText"];
-                            newQuestionId.Value = readThread["QuestionId"];
+                            newLiteralText.Value = readCommandReader["LiteralText"];
+                            newQuestionId.Value = readCommandReader["QuestionId"];
                             command.ExecuteNonQuery();
                         }
-                        readThread.Close();
+                        readCommandReader.Close();
                     }
                 }
                 destConnection.Close();
@@ -1236,17 +1236,17 @@ namespace Welronia.Fpsico.Helpers
                                AND a.AnswerTemplateId = l.AnswerTemplateId 
                                AND q.StudyId  = " + studyId + " AND l.LanguageId = " + languageId, destConnection))
                     {
-                        OleDbDataReader readThread = readCommand.ExecuteReader();
-                        while (readThread.Read())
+                        OleDbDataReader readCommandReader = readCommand.ExecuteReader();
+                        while (readCommandReader.Read())
                         {
                             newLanguageId.Value = languageId;
-                            newLiteralText.Value = readThread["LiteralText"];
-                            newAnswerId.Value = readThread["AnswerId"];
+                            newLiteralText.Value = readCommandReader["LiteralText"];
+                            newAnswerId.Value = readCommandReader["AnswerId"];
 
                             command.ExecuteNonQuery();
                         }
 
-                        readThread.Close();
+                        readCommandReader.Close();
                     }
                 }
                 destConnection.Close();

@@ -313,14 +313,14 @@ namespace Welronia.Fpsico.Helpers
                 //Y necesariamente tiene que seleccionarse una
                 //Dicha AnalysisUnit tiene que determinarse como SelectedAnalysisUnitId
                 List<Answer> alist = App.Current.DB.Answers.Where(x => x.QuestionId == SelectedAnalysisUnitId).ToList();
-                string sql = App.Current.DB.Literals.Where(x => x.QuestionId == SelectedAnalysisUnitId && x.LanguageId == 1).Select(x => x.LiteralText).SingleOrDefault();
+                string questionText = App.Current.DB.Literals.Where(x => x.QuestionId == SelectedAnalysisUnitId && x.LanguageId == 1).Select(x => x.LiteralText).SingleOrDefault();
                 foreach (Answer a in alist)
                 {
                     AnalysisUnit au = new AnalysisUnit()
                     {
                         QuestionId = SelectedAnalysisUnitId,
                         AnswerId = a.AnswerId,
-                        QuestionText = sql,
+                        QuestionText = questionText,
                         AnswerText = App.Current.DB.Literals.Where(x => x.AnswerId == a.AnswerId && x.LanguageId == 1).Select(x => x.LiteralText).SingleOrDefault()
                     };
                     AUList.Add(au);
