@@ -85,7 +85,7 @@ namespace Welronia.Fpsico.Helpers
 			foreach (var line in splitLine1)
 			{
 				iRows -= footerRowHeight;
-				_cb.SetTextMatrix(83, document.PageSize.GetBottom(30 - 20 + 20 + iRows));
+				_cb.SetTextMatrix(83, document.PageSize.GetBottom(30 + iRows));
 				_cb.ShowText(prefix + line);
 				prefix = "";
 			}

@@ -42,7 +42,7 @@ namespace Welronia.Fpsico.Helpers
             _parent = parent;
             string resourcePath =
                 $@"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name
-                    };component/Images/{"Logo_SELNELIX.png"}";
+                    };component/Images/Logo_SELNELIX.png";
             _logo = rc.GetImage(resourcePath);
         }
 

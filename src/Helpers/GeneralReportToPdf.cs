@@ -806,7 +806,7 @@ namespace Welronia.Fpsico.Helpers
                 tableData.SetWidths(new float[] { 90, 40 });
                 tableData.TotalWidth = 130f;
 
-                double answersPercent = (double) (double)lstPreguntasPesadas.Sum(x => decimal.Round((decimal)(x.Count * 100) / iSurveys, 1));
+                double answersPercent = (double)lstPreguntasPesadas.Sum(x => decimal.Round((decimal)(x.Count * 100) / iSurveys, 1));
 
                 int idLastAnswer = lstPreguntasPesadas.LastOrDefault(x => x.Count != 0)?.AnswerId ?? 0;
                 double missingPerc = Math.Round(100f - answersPercent, 1);

@@ -287,7 +287,7 @@ namespace Welronia.Fpsico.Helpers
                                     if (string.IsNullOrEmpty(readQuestionCommandReader["QuestionTemplateId"].ToString()))
                                     {
                                         tempIdHolder = TempIds.GetNextCodeId(tempIdHolder);
-                                        Code.Value = tempIdHolder; ;
+                                        Code.Value = tempIdHolder;
                                     }
 
                                     insertQuestionCommand.ExecuteNonQuery();
@@ -418,7 +418,7 @@ namespace Welronia.Fpsico.Helpers
                                                                 SurveyId.Value = surveyIdList[(int)readSurveyAnswerCommandReader["SurveyId"]];
                                                                 QuestionId2.Value = NewQuestionId;
                                                                 AnswerId.Value = NewAnswerId;
-                                                                LanguageId.Value = userLanguage ? (short)readSurveyAnswerCommandReader["LanguageId"] : 1; ;
+                                                                LanguageId.Value = userLanguage ? (short)readSurveyAnswerCommandReader["LanguageId"] : 1;
 
 
                                                                 insertSurveyAnswerCommand.ExecuteNonQuery();
@@ -891,7 +891,7 @@ namespace Welronia.Fpsico.Helpers
 
                                                 SurveyId.Value = NewSurveyId;
                                                 QuestionId.Value = destQuestionId;
-                                                AnswerId.Value = destAnswerId; ;
+                                                AnswerId.Value = destAnswerId;
                                                 LanguageId.Value = userLanguage ? (short)readSurveyAnswerCommandReader["LanguageId"] : 1;
                                                 insertSurveyAnswerCommand.ExecuteNonQuery();
                                             }

@@ -244,7 +244,7 @@ namespace Welronia.Fpsico.Helpers
                 answerCount++;
             }
 
-            if (currentY - questionTable.TotalHeight <= StudyToPdf.ContentMarginBottom + 0)
+            if (currentY - questionTable.TotalHeight <= StudyToPdf.ContentMarginBottom)
             {
                 doc.NewPage();
                 currentY = doc.PageSize.Height - StudyToPdf.ContentMarginTop;

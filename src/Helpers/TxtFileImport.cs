@@ -134,10 +134,9 @@ namespace Welronia.Fpsico.Helpers
                             if (!string.IsNullOrEmpty(question))
                             {
                                 codeId = TempIds.GetNextCodeId(codeId);
-                                var questionCodeId = codeId;
                                 var questionText = question.Remove(0, question.IndexOf('.') + 1).Trim();
 
-                                OleDbOperationsTxtFile.InsertVariableQuestionWithAnswers(connection, studyId, questionCodeId, questionText, (short)(questionCount - 1), languageId, variableAnswers);
+                                OleDbOperationsTxtFile.InsertVariableQuestionWithAnswers(connection, studyId, codeId, questionText, (short)(questionCount - 1), languageId, variableAnswers);
                                 variableAnswers.Clear();
                             }
 
@@ -152,10 +151,9 @@ namespace Welronia.Fpsico.Helpers
                     if (!string.IsNullOrEmpty(question))
                     {
                         codeId = TempIds.GetNextCodeId(codeId);
-                        var questionCodeId = codeId;
                         var questionText = question.Remove(0, question.IndexOf('.') + 1).Trim();
 
-                        OleDbOperationsTxtFile.InsertVariableQuestionWithAnswers(connection, studyId, questionCodeId, questionText, questionCount, languageId, variableAnswers);
+                        OleDbOperationsTxtFile.InsertVariableQuestionWithAnswers(connection, studyId, codeId, questionText, questionCount, languageId, variableAnswers);
                     }
 
                     Study study = App.Current.DB.Studies.First(x => x.StudyId == studyId);
