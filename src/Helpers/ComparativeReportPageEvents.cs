@@ -12,7 +12,7 @@ namespace Welronia.Fpsico.Helpers
 		private ComparativeReportToPdf _parent;
 		private PdfContentByte _cb;
 		private ReportClasses rc = new ReportClasses {
-			BaseFont = BaseFont.CreateFont("Helvetica", "Cp1252", false)
+			BaseFont = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false)
 		};
 		private iTextSharp.text.Image _logo;
 		public int numPagesPart1;

@@ -48,7 +48,7 @@ namespace Welronia.Fpsico.Helpers
         public ComparativeReportToPdf(IProgressProperties progressProperties)
         {
             rc = new ReportClasses();
-            rc.BaseFont = BaseFont.CreateFont("Helvetica", "Cp1252", false);
+            rc.BaseFont = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
             rc.FontNormal = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.NORMAL, Color.Black));
             rc.FontUnderline = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.UNDERLINE, Color.Black));
             rc.FontBold = new Font(FontFactory.GetFont("Arial", 10, iTextSharp.text.Font.BOLD, Color.Black));
@@ -228,7 +228,7 @@ namespace Welronia.Fpsico.Helpers
             table.SetWidths(new float[] { 400F });
             table.TotalWidth = 400F;
 
-            table.DefaultCell.Border = 2;
+            table.DefaultCell.Border = PdfPCell.BOTTOM_BORDER;
             table.HorizontalAlignment = Element.ALIGN_CENTER;
 
             cellEmpty = new PdfPCell(new Paragraph("ESTUDIO: " + sFileName, rc.FontBigBold))
@@ -236,7 +236,7 @@ namespace Welronia.Fpsico.Helpers
                 BorderWidth = 0,
                 Padding = 4,
                 Colspan = 4,
-                HorizontalAlignment = 1
+                HorizontalAlignment = Element.ALIGN_CENTER
             }; // ALIGN_CENTER
 
 
@@ -254,7 +254,7 @@ namespace Welronia.Fpsico.Helpers
             table = new PdfPTable(1);
             table.SetWidths(new float[] { 400F });
             table.TotalWidth = 400F;
-            table.DefaultCell.Border = 2;
+            table.DefaultCell.Border = PdfPCell.BOTTOM_BORDER;
             table.HorizontalAlignment = Element.ALIGN_CENTER;
 
             cellEmpty = new PdfPCell(new Paragraph(phrasePrincipio))
@@ -262,7 +262,7 @@ namespace Welronia.Fpsico.Helpers
                 BorderWidth = 0,
                 Padding = 4,
                 Colspan = 4,
-                HorizontalAlignment = 1
+                HorizontalAlignment = Element.ALIGN_CENTER
             }; // ALIGN_CENTER
             table.AddCell(cellEmpty);
 
@@ -275,7 +275,7 @@ namespace Welronia.Fpsico.Helpers
             table.SetWidths(new float[] { 400F });
             table.TotalWidth = 400F;
             //set the alignment of the table to center
-            table.DefaultCell.Border = 2;
+            table.DefaultCell.Border = PdfPCell.BOTTOM_BORDER;
             table.HorizontalAlignment = Element.ALIGN_CENTER;
 
             cellEmpty = new PdfPCell(new Paragraph(phrase))
@@ -283,7 +283,7 @@ namespace Welronia.Fpsico.Helpers
                 BorderWidth = 0,
                 Padding = 4,
                 Colspan = 4,
-                HorizontalAlignment = 1
+                HorizontalAlignment = Element.ALIGN_CENTER
             }; // ALIGN_CENTER
             table.AddCell(cellEmpty);
 
@@ -296,7 +296,7 @@ namespace Welronia.Fpsico.Helpers
             table.SetWidths(new float[] { 400F });
             table.TotalWidth = 400F;
             //set the alignment of the table to center
-            table.DefaultCell.Border = 2;
+            table.DefaultCell.Border = PdfPCell.BOTTOM_BORDER;
             table.HorizontalAlignment = Element.ALIGN_CENTER;
 
             cellEmpty = new PdfPCell(new Paragraph(new Phrase(subTitleFooter, rc.FontCursive)))
@@ -304,7 +304,7 @@ namespace Welronia.Fpsico.Helpers
                 BorderWidth = 0,
                 Padding = 4,
                 Colspan = 4,
-                HorizontalAlignment = 1
+                HorizontalAlignment = Element.ALIGN_CENTER
             }; // ALIGN_CENTER
             table.AddCell(cellEmpty);
 
@@ -522,7 +522,7 @@ namespace Welronia.Fpsico.Helpers
             CellFactoresDetalle.BorderWidth = 0;
             CellFactoresDetalle.Padding = cellPadding;
             CellFactoresDetalle.Colspan = 9;
-            CellFactoresDetalle.HorizontalAlignment = 1; //0=Left, 1=Centre, 2=Right
+            CellFactoresDetalle.HorizontalAlignment = Element.ALIGN_CENTER;
             tableFactoresDetalle.AddCell(CellFactoresDetalle);
             tableFactoresDetalle.AddCell(cellFactoresDetalleEmpty);
 
@@ -530,7 +530,7 @@ namespace Welronia.Fpsico.Helpers
             {
                 var CellFactoresDetalle2 = new PdfPCell(new Phrase(itemFactor.Code, rc.FontNormal));
                 CellFactoresDetalle2.BorderWidth = 1;
-                CellFactoresDetalle2.HorizontalAlignment = 1; //0=Left, 1=Centre, 2=Right
+                CellFactoresDetalle2.HorizontalAlignment = Element.ALIGN_CENTER;
                 tableFactoresDetalle.AddCell(CellFactoresDetalle2);
             }
 
@@ -551,7 +551,7 @@ namespace Welronia.Fpsico.Helpers
                 }
                 var CellTitle = new PdfPCell(new Phrase(all, rc.FontNormal));
                 CellTitle.BorderWidth = 1;
-                CellTitle.HorizontalAlignment = 1; //0=Left, 1=Centre, 2=Right
+                CellTitle.HorizontalAlignment = Element.ALIGN_CENTER;
                 tableFactoresDetalle.AddCell(CellTitle);
                 foreach (string factor2 in lFactors)
                 {
@@ -581,7 +581,7 @@ namespace Welronia.Fpsico.Helpers
                     }
 
                     cellFactores.BorderWidth = 1;
-                    cellFactores.HorizontalAlignment = 1; //0=Left, 1=Centre, 2=Right
+                    cellFactores.HorizontalAlignment = Element.ALIGN_CENTER;
                     tableFactoresDetalle.AddCell(cellFactores);
                 }
             }
@@ -648,12 +648,12 @@ namespace Welronia.Fpsico.Helpers
                 cellNumTrabFactor.BorderWidth = 1;
                 cellNumTrabFactor.Padding = cellPadding;
                 cellNumTrabFactor.Colspan = 4;
-                cellNumTrabFactor.HorizontalAlignment = 1;
+                cellNumTrabFactor.HorizontalAlignment = Element.ALIGN_CENTER;
                 tableNumTrabFactor.AddCell(cellNumTrabFactor);
 
                 cellNumTrabFactor = new PdfPCell(new Phrase(rInfo.AUList.Select(X => X.QuestionText).First(), rc.FontNormal));
                 cellNumTrabFactor.BorderWidth = 1;
-                cellNumTrabFactor.HorizontalAlignment = 1;
+                cellNumTrabFactor.HorizontalAlignment = Element.ALIGN_CENTER;
                 tableNumTrabFactor.AddCell(cellNumTrabFactor);
 
 
@@ -661,7 +661,7 @@ namespace Welronia.Fpsico.Helpers
                 {
                     cellNumTrabFactor = new PdfPCell(new Phrase(zone.Description, rc.FontNormal));
                     cellNumTrabFactor.BorderWidth = 1;
-                    cellNumTrabFactor.HorizontalAlignment = 1;
+                    cellNumTrabFactor.HorizontalAlignment = Element.ALIGN_CENTER;
                     tableNumTrabFactor.AddCell(cellNumTrabFactor);
                 }
 
@@ -698,7 +698,7 @@ namespace Welronia.Fpsico.Helpers
                         {
                             cellNumTrabFactor.BackgroundColor = new Color(ColorTranslator.FromHtml("#ff0000"));
                         }
-                        cellNumTrabFactor.HorizontalAlignment = 1;
+                        cellNumTrabFactor.HorizontalAlignment = Element.ALIGN_CENTER;
                         tableNumTrabFactor.AddCell(cellNumTrabFactor);
                     }                    
                 }
@@ -845,10 +845,10 @@ namespace Welronia.Fpsico.Helpers
                 }
                 table.SetWidths(lWidth);
                 table.TotalWidth = 410;
-                rc.SetCell(ref table, "", 0, cellPadding, rc.FontXSmall, 1, 1);
+                rc.SetCell(ref table, "", 0, cellPadding, rc.FontXSmall, 1, Element.ALIGN_CENTER);
                 foreach (string AU in lAU)
                 {
-                    rc.SetCell(ref table, AU, 1, cellPadding, rc.FontXSmall, 1, 1);
+                    rc.SetCell(ref table, AU, 1, cellPadding, rc.FontXSmall, 1, Element.ALIGN_CENTER);
                 }
                 var lDatosPreguntasPorRespuestaXY = lRespuestaPorPregunta.OrderBy(x => x.AnswerTemplateId).Select(x => x.Respuesta).Distinct().ToList();
                 var data = new List<List<double>>();
@@ -918,12 +918,12 @@ namespace Welronia.Fpsico.Helpers
                 var p = 0;
                 foreach (var model in lDatosPreguntasPorRespuestaXY)
                 {
-                    rc.SetCell(ref table, model, 1, cellPadding, rc.FontXSmall, 1, 1);
+                    rc.SetCell(ref table, model, 1, cellPadding, rc.FontXSmall, 1, Element.ALIGN_CENTER);
                     var q = 0;
 
                     foreach (var model2 in lAU)
                     {
-                        rc.SetCell(ref table, dataPercentB2[q][p].ToString() + " %", 1, cellPadding, rc.FontXSmall, 1, 1);
+                        rc.SetCell(ref table, dataPercentB2[q][p].ToString() + " %", 1, cellPadding, rc.FontXSmall, 1, Element.ALIGN_CENTER);
                         q++;
                     }
                     p++;

@@ -36,7 +36,7 @@ namespace Welronia.Fpsico.Helpers
         public GeneralReportPageEvents(GeneralReportToPdf parent)
         {
             // Se establece el tipo de letra (Helvetica) a emplear en el documento
-            rc = new ReportClasses {BaseFont = BaseFont.CreateFont("Helvetica", "Cp1252", false)};
+            rc = new ReportClasses {BaseFont = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false)};
 
             // Se coge el logotipo que encabezará a cada página
             _parent = parent;

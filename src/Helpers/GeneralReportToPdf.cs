@@ -45,7 +45,7 @@ namespace Welronia.Fpsico.Helpers
         public GeneralReportToPdf(IProgressProperties progressProperties)
         {
             rc = new ReportClasses();
-            rc.BaseFont = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
+            rc.BaseFont = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
             rc.FontNormal = new Font(FontFactory.GetFont("Arial", 10, Font.NORMAL, Color.Black));
             rc.FontUnderline = new Font(FontFactory.GetFont("Arial", 10, Font.UNDERLINE, Color.Black));
             rc.FontBold = new Font(FontFactory.GetFont("Arial", 10, Font.BOLD, Color.Black));
@@ -248,7 +248,7 @@ namespace Welronia.Fpsico.Helpers
             PdfPTable table = new PdfPTable(1);
             table.SetWidths(new float[] { 400 });
             table.TotalWidth = 400f;
-            table.DefaultCell.Border = 2;
+            table.DefaultCell.Border = PdfPCell.BOTTOM_BORDER;
             table.HorizontalAlignment = Element.ALIGN_CENTER;
             PdfPCell cell = new PdfPCell(new Paragraph("ESTUDIO: " + sFileName, rc.FontBigBold))
             {
@@ -272,7 +272,7 @@ namespace Welronia.Fpsico.Helpers
             table = new PdfPTable(1);
             table.SetWidths(new float[] { 400 });
             table.TotalWidth = 400f;
-            table.DefaultCell.Border = 2;
+            table.DefaultCell.Border = PdfPCell.BOTTOM_BORDER;
             table.HorizontalAlignment = Element.ALIGN_CENTER;
             cell = new PdfPCell(new Paragraph(phraseUnidadAnalisis))
             {
@@ -292,7 +292,7 @@ namespace Welronia.Fpsico.Helpers
             table = new PdfPTable(1);
             table.SetWidths(new float[] { 400 });
             table.TotalWidth = 400f;
-            table.DefaultCell.Border = 2;
+            table.DefaultCell.Border = PdfPCell.BOTTOM_BORDER;
             table.HorizontalAlignment = Element.ALIGN_CENTER;
             cell = new PdfPCell(new Paragraph(phrase))
             {
@@ -798,7 +798,7 @@ namespace Welronia.Fpsico.Helpers
                 PdfPTable tablePresentacionDatos = new PdfPTable(2);
                 //La tabla interna de datos ocupa dos columnas
                 tablePresentacionDatos.SetWidths(new float[] { 139, 290 });
-                tablePresentacionDatos.DefaultCell.Border = 0;
+                tablePresentacionDatos.DefaultCell.Border = PdfPCell.NO_BORDER;
                 tablePresentacionDatos.TotalWidth = doc.PageSize.Width - 2 * ContentMarginLeft;
 
                 PdfPTable tableData = new PdfPTable(2);

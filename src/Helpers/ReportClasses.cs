@@ -601,7 +601,7 @@ namespace Welronia.Fpsico.Helpers
             string s = text.Replace(Environment.NewLine, string.Empty).Replace("  ", string.Empty);
             PdfPCell cell = new PdfPCell();
             Paragraph par = new Paragraph(18f, s, font);
-            cell.Border = 0;
+            cell.Border = PdfPCell.NO_BORDER;
             cell.ExtraParagraphSpace = 50f;
             cell.AddElement(par);
             return cell;
@@ -637,7 +637,7 @@ namespace Welronia.Fpsico.Helpers
         /// <seealso cref="PdfPTable" />
         public void SetCell(ref PdfPTable tableX4, string text)
         {
-            PdfPCell cell = new PdfPCell(new Phrase(text, FontNormal)) { Border = 15, BorderColor = iTextSharp.text.BaseColor.Black, Padding = 4, HorizontalAlignment = Element.ALIGN_CENTER };
+            PdfPCell cell = new PdfPCell(new Phrase(text, FontNormal)) { Border = PdfPCell.BOX, BorderColor = iTextSharp.text.BaseColor.Black, Padding = 4, HorizontalAlignment = Element.ALIGN_CENTER };
             tableX4.AddCell(cell);
         }
 

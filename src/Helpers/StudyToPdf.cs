@@ -200,7 +200,7 @@ namespace Welronia.Fpsico.Helpers
             iTextSharp.text.pdf.PdfPCell questionCodeCell = new iTextSharp.text.pdf.PdfPCell(new iTextSharp.text.Phrase(question.Code + ".", FontBold))
             {
                 BorderWidth = 0,
-                HorizontalAlignment = 2,
+                HorizontalAlignment = iTextSharp.text.Element.ALIGN_RIGHT,
             };
 
             questionTable.AddCell(questionCodeCell);
@@ -333,14 +333,14 @@ namespace Welronia.Fpsico.Helpers
             table.TotalWidth = document.PageSize.Width - StudyToPdf.ContentMarginRight - StudyToPdf.ContentMarginLeft;
 
             iTextSharp.text.pdf.PdfPCell logoCell = new iTextSharp.text.pdf.PdfPCell();
-            logoCell.HorizontalAlignment = 0;
+            logoCell.HorizontalAlignment = iTextSharp.text.Element.ALIGN_LEFT;
             logoCell.BorderWidth = 0;
             logoCell.AddElement(this._logo);
             table.AddCell(logoCell);
 
             iTextSharp.text.pdf.PdfPCell headerCell = new iTextSharp.text.pdf.PdfPCell(new iTextSharp.text.Paragraph((string)this._parent.ResourceDictionary["PrintedSurveyTitle"], this._parent.FontBold));
-            headerCell.HorizontalAlignment = 2;
-            headerCell.VerticalAlignment = 5;
+            headerCell.HorizontalAlignment = iTextSharp.text.Element.ALIGN_RIGHT;
+            headerCell.VerticalAlignment = iTextSharp.text.Element.ALIGN_MIDDLE;
             headerCell.BorderWidth = 0;
             table.AddCell(headerCell);
 
