@@ -49,7 +49,7 @@ namespace Welronia.Fpsico.Helpers
         #region ResumenSL
 
         const string sVwFactorsWeightByZone = "SELECT G3.StudyId, G3.Surveyid, G3.FactorId, G3.Code, G3.SumOfSumOfWeight    , (SELECT TOP 1 FZ.ZoneId FROM FactorZone AS FZ WHERE G3.SumOfSumOfWeight Between FZ.RankFrom and FZ.RankTo and FZ.FActorId = G3.FactorId) AS ZoneId FROM ( SELECT S.StudyId, S.SurveyId, F.FactorId, F.Code, SUM(A.Weight) AS SumOfSumOfWeight FROM ((((Survey S INNER JOIN SurveyAnswer SA ON SA.SurveyId = S.SurveyId) INNER JOIN Question Q ON Q.QuestionId = SA.QuestionId) INNER JOIN Answer A ON A.AnswerId = SA.AnswerId) INNER JOIN Factor F ON F.FactorId = Q.FactorId) WHERE S.StudyId = @StudyId GROUP BY S.StudyId, S.SurveyId, F.FactorId, F.Code ) AS G3 ";
-        const string sVwFactorsWeightByZone2 = "SELECT G3.StudyId, G3.Surveyid, G3.FactorId, G3.Code, G3.SumOfSumOfWeight    , (SELECT TOP 1 FZ.ZoneId FROM FactorZone AS FZ WHERE G3.SumOfSumOfWeight Between FZ.RankFrom and FZ.RankTo and FZ.FActorId = G3.FactorId) AS ZoneId FROM ( SELECT S.StudyId, S.SurveyId, F.FactorId, F.Code, SUM(A.Weight) AS SumOfSumOfWeight FROM ((((Survey S INNER JOIN SurveyAnswer SA ON SA.SurveyId = S.SurveyId) INNER JOIN Question Q ON Q.QuestionId = SA.QuestionId) INNER JOIN Answer A ON A.AnswerId = SA.AnswerId) INNER JOIN Factor F ON F.FactorId = Q.FactorId) WHERE S.StudyId = @StudyId AND S.IsCompleted GROUP BY S.StudyId, S.SurveyId, F.FactorId, F.Code ) AS G3 ";
+        const string sVwCompletedFactorsWeightByZone = "SELECT G3.StudyId, G3.Surveyid, G3.FactorId, G3.Code, G3.SumOfSumOfWeight    , (SELECT TOP 1 FZ.ZoneId FROM FactorZone AS FZ WHERE G3.SumOfSumOfWeight Between FZ.RankFrom and FZ.RankTo and FZ.FActorId = G3.FactorId) AS ZoneId FROM ( SELECT S.StudyId, S.SurveyId, F.FactorId, F.Code, SUM(A.Weight) AS SumOfSumOfWeight FROM ((((Survey S INNER JOIN SurveyAnswer SA ON SA.SurveyId = S.SurveyId) INNER JOIN Question Q ON Q.QuestionId = SA.QuestionId) INNER JOIN Answer A ON A.AnswerId = SA.AnswerId) INNER JOIN Factor F ON F.FactorId = Q.FactorId) WHERE S.StudyId = @StudyId AND S.IsCompleted GROUP BY S.StudyId, S.SurveyId, F.FactorId, F.Code ) AS G3 ";
         const string sVwFactorsWeightBySurvey = "SELECT S.StudyId, S.SurveyId, F.FactorId, F.Code, SUM(A.Weight) AS SumOfWeight FROM ((((Survey S INNER JOIN SurveyAnswer SA ON SA.SurveyId = S.SurveyId) INNER JOIN Question Q ON Q.QuestionId = SA.QuestionId) INNER JOIN Answer A ON A.AnswerId = SA.AnswerId) INNER JOIN Factor F ON F.FactorId = Q.FactorId) WHERE S.StudyId = @StudyId AND S.IsCompleted GROUP BY S.StudyId, S.SurveyId, F.FactorId, F.Code ";
         const string sVwMain = "SELECT SSAQ.StudyId, SSAQ.SurveyId, SSAQ.QuestionId, SSAQ.AnswerId, SSAQ.AnswerTemplateId, SSAQ.FactorId, SSAQ.Code, F.Code AS FactorCode FROM Factor F RIGHT JOIN (SELECT S.StudyId, SA.SurveyId, S.IsCompleted, SA.QuestionId, A.AnswerId, A.AnswerTemplateId, Q.FactorId, Q.Code FROM (((Survey S INNER JOIN SurveyAnswer SA ON SA.SurveyId = S.SurveyId) INNER JOIN Question Q ON Q.QuestionId = SA.QuestionId) INNER JOIN Answer A ON A.AnswerId = SA.AnswerId) WHERE S.StudyId = @StudyId ) SSAQ ON F.FactorId = SSAQ.FactorId WHERE SSAQ.IsCompleted = true";
 
@@ -70,8 +70,6 @@ namespace Welronia.Fpsico.Helpers
             #region REVISION
             string sSurveyListCondition = (!string.IsNullOrEmpty(sSurveyListToString)) ? " AND V.SurveyId IN (" + ToIdList(sSurveyListToString) + ") " : "";
 
-            string sSurveyListCondition2 = sSurveyListCondition;
-
             string sFactorCondition = " ";
             if (iFactorId != 0)
             {
@@ -82,7 +80,7 @@ namespace Welronia.Fpsico.Helpers
 
             String sSql = "SELECT V.StudyId, V.FactorId, V.Code, SUM(V.SumOfSumOfWeight), V.ZoneId, COUNT(V.ZoneId)  " +
                                 "FROM (" + sVwFactorsWeightByZone + ") V " +
-                                "WHERE V.studyid = @StudyId " + sFactorCondition + " " + sSurveyListCondition2 + " " +
+                                "WHERE V.studyid = @StudyId " + sFactorCondition + " " + sSurveyListCondition + " " +
                                 "GROUP BY V.StudyId, V.FactorId, V.Code, V.ZoneId ORDER BY V.Code";
 
             using (OleDbCommand cmd = new OleDbCommand(sSql, sourceConnection))
@@ -90,18 +88,18 @@ namespace Welronia.Fpsico.Helpers
                 cmd.Parameters.AddWithValue("@StudyId", iStudyId);
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandTimeout = 0;
-                using (OleDbDataReader sqlActualRead = cmd.ExecuteReader())
+                using (OleDbDataReader reader = cmd.ExecuteReader())
                 {
-                    while (sqlActualRead.Read())
+                    while (reader.Read())
                     {
                         ValoracionResumenEstudio newItem = new ValoracionResumenEstudio
                         {
-                            StudyId = sqlActualRead.GetInt32(0),
-                            FactorId = sqlActualRead.GetInt16(1),
-                            Code = sqlActualRead.GetString(2),
-                            TotalWeight = Int32.Parse(sqlActualRead[3].ToString()),
-                            ZoneId = sqlActualRead.GetInt16(4),
-                            Workers = sqlActualRead.GetInt32(5)
+                            StudyId = reader.GetInt32(0),
+                            FactorId = reader.GetInt16(1),
+                            Code = reader.GetString(2),
+                            TotalWeight = Int32.Parse(reader[3].ToString()),
+                            ZoneId = reader.GetInt16(4),
+                            Workers = reader.GetInt32(5)
                         };
 
                         newItem.Percent = (iSurveyListCount != 0)
@@ -185,22 +183,22 @@ namespace Welronia.Fpsico.Helpers
                 sSurveyListCondition = (sSurveyListToString != "") ? " AND V.SurveyId in (" + ToIdList(sSurveyListToString) + ") " : " AND 1 = 0";
             }
 
-            String sSql = "SELECT V.FactorId, V.ZoneId, Count(V.Surveyid) AS CountOfSurveyid FROM (" + sVwFactorsWeightByZone2 + ") V WHERE V.StudyId = @StudyId " + sSurveyListCondition + " GROUP BY V.FactorId, V.ZoneId";
+            String sSql = "SELECT V.FactorId, V.ZoneId, Count(V.Surveyid) AS CountOfSurveyid FROM (" + sVwCompletedFactorsWeightByZone + ") V WHERE V.StudyId = @StudyId " + sSurveyListCondition + " GROUP BY V.FactorId, V.ZoneId";
 
             using (OleDbCommand cmd = new OleDbCommand(sSql, sourceConnection))
             {
                 cmd.Parameters.AddWithValue("@StudyId", iStudyId);
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandTimeout = 0;
-                using (OleDbDataReader sqlActualRead = cmd.ExecuteReader())
+                using (OleDbDataReader reader = cmd.ExecuteReader())
                 {
-                    while (sqlActualRead.Read())
+                    while (reader.Read())
                     {
                         TrabajadoresFactorYRiesgo newItem = new TrabajadoresFactorYRiesgo
                         {
-                            FactorId = sqlActualRead.GetInt16(0),
-                            ZoneId = sqlActualRead.GetInt16(1),
-                            Workers = sqlActualRead.GetInt32(2),
+                            FactorId = reader.GetInt16(0),
+                            ZoneId = reader.GetInt16(1),
+                            Workers = reader.GetInt32(2),
                         };
 
                         retVal.Add(newItem);
@@ -247,16 +245,16 @@ namespace Welronia.Fpsico.Helpers
                 cmd.Parameters.AddWithValue("@StudyId", iStudyId);
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandTimeout = 0;
-                using (OleDbDataReader sqlActualRead = cmd.ExecuteReader())
+                using (OleDbDataReader reader = cmd.ExecuteReader())
                 {
-                    while (sqlActualRead.Read())
+                    while (reader.Read())
                     {
 
                         SamplesFactor item = new SamplesFactor
                         {
-                            Sample = sqlActualRead.GetDouble(0),
-                            FactorId = sqlActualRead.GetInt16(3),
-                            Rank = sqlActualRead.GetInt32(1).ToString() + "-" + sqlActualRead.GetInt32(2).ToString()
+                            Sample = reader.GetDouble(0),
+                            FactorId = reader.GetInt16(3),
+                            Rank = reader.GetInt32(1).ToString() + "-" + reader.GetInt32(2).ToString()
                         };
 
                         LPoints.Add(item);// Agrega el Punto a la lista de Puntos Graficados
@@ -402,17 +400,17 @@ namespace Welronia.Fpsico.Helpers
                 cmd.Parameters.AddWithValue("@FactorId", FactorId);
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandTimeout = 0;
-                using (OleDbDataReader sqlActualRead = cmd.ExecuteReader())
+                using (OleDbDataReader reader = cmd.ExecuteReader())
                 {
-                    while (sqlActualRead.Read())
+                    while (reader.Read())
                     {
                         PreguntasPorFactor newItem = new PreguntasPorFactor
                         {
-                            Code = sqlActualRead.GetString(0),
-                            Count = sqlActualRead.GetInt32(1),
-                            QuestionId = sqlActualRead.GetInt32(2),
-                            AnswerId = sqlActualRead.GetInt32(3),
-                            AnswerTemplateId = sqlActualRead.IsDBNull(4) ? 0 : sqlActualRead.GetInt32(4)
+                            Code = reader.GetString(0),
+                            Count = reader.GetInt32(1),
+                            QuestionId = reader.GetInt32(2),
+                            AnswerId = reader.GetInt32(3),
+                            AnswerTemplateId = reader.IsDBNull(4) ? 0 : reader.GetInt32(4)
                         };
 
                         //Obtener el texto de las respuestas
@@ -455,20 +453,20 @@ namespace Welronia.Fpsico.Helpers
                 cmd.Parameters.AddWithValue("@QuestionId", iQuestionId);
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandTimeout = 0;
-                using (OleDbDataReader sqlActualRead = cmd.ExecuteReader())
+                using (OleDbDataReader reader = cmd.ExecuteReader())
                 {
-                    while (sqlActualRead.Read())
+                    while (reader.Read())
                     {
                         PreguntasPorFactor newItem = new PreguntasPorFactor
                         {
-                            Code = sqlActualRead.GetString(0),
-                            Pregunta = sqlActualRead.GetString(1),
-                            Respuesta = sqlActualRead.GetString(2),
+                            Code = reader.GetString(0),
+                            Pregunta = reader.GetString(1),
+                            Respuesta = reader.GetString(2),
                             Count = 0,
-                            QuestionId = sqlActualRead.GetInt32(3),
-                            AnswerId = sqlActualRead.GetInt32(4),
-                            FactorId = sqlActualRead.IsDBNull(5) ? Int16.Parse("0") : sqlActualRead.GetInt16(5),
-                            AnswerTemplateId = sqlActualRead.IsDBNull(6) ? 0 : sqlActualRead.GetInt32(6)
+                            QuestionId = reader.GetInt32(3),
+                            AnswerId = reader.GetInt32(4),
+                            FactorId = reader.IsDBNull(5) ? Int16.Parse("0") : reader.GetInt16(5),
+                            AnswerTemplateId = reader.IsDBNull(6) ? 0 : reader.GetInt32(6)
                         };
                         retVal.Add(newItem);
                     }
@@ -503,18 +501,18 @@ namespace Welronia.Fpsico.Helpers
                 cmd.Parameters.AddWithValue("@StudyId", iStudyId);
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandTimeout = 0;
-                using (OleDbDataReader sqlActualRead = cmd.ExecuteReader())
+                using (OleDbDataReader reader = cmd.ExecuteReader())
                 {
-                    while (sqlActualRead.Read())
+                    while (reader.Read())
                     {
                         ComparativoResumen newItem = new ComparativoResumen
                         {
-                            StudyId = sqlActualRead.GetInt32(0),
-                            SurveyId = sqlActualRead.GetInt32(1),
-                            FactorId = sqlActualRead.GetInt16(2),
-                            Code = sqlActualRead.GetString(3),
-                            TotalWeight = Int32.Parse(sqlActualRead[4].ToString()),
-                            ZoneId = sqlActualRead.GetInt16(5)
+                            StudyId = reader.GetInt32(0),
+                            SurveyId = reader.GetInt32(1),
+                            FactorId = reader.GetInt16(2),
+                            Code = reader.GetString(3),
+                            TotalWeight = Int32.Parse(reader[4].ToString()),
+                            ZoneId = reader.GetInt16(5)
                         };
                         
                         int iUASurveyAnswerId = SurveyList.Where(x => x.SurveyId == newItem.SurveyId).Select(x => x.AU).SingleOrDefault();
@@ -580,18 +578,18 @@ namespace Welronia.Fpsico.Helpers
                 cmd.Parameters.AddWithValue("@StudyId", iStudyId);
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandTimeout = 0;
-                using (OleDbDataReader sqlActualRead = cmd.ExecuteReader())
+                using (OleDbDataReader reader = cmd.ExecuteReader())
                 {
-                    while (sqlActualRead.Read())
+                    while (reader.Read())
                     {
                         PreguntasPorFactor item = new PreguntasPorFactor
                         {
-                            SurveyId = sqlActualRead.GetInt32(0),
-                            QuestionId = sqlActualRead.GetInt32(1),
-                            AnswerId = sqlActualRead.GetInt32(2),
-                            Code = sqlActualRead.IsDBNull(3) ? "0" : sqlActualRead.GetString(3),
-                            FactorId = sqlActualRead.IsDBNull(4) ? Int16.Parse("0") : sqlActualRead.GetInt16(4),
-                            AnswerTemplateId = sqlActualRead.IsDBNull(5) ? 0 : sqlActualRead.GetInt32(5),
+                            SurveyId = reader.GetInt32(0),
+                            QuestionId = reader.GetInt32(1),
+                            AnswerId = reader.GetInt32(2),
+                            Code = reader.IsDBNull(3) ? "0" : reader.GetString(3),
+                            FactorId = reader.IsDBNull(4) ? Int16.Parse("0") : reader.GetInt16(4),
+                            AnswerTemplateId = reader.IsDBNull(5) ? 0 : reader.GetInt32(5),
                             Pregunta = "",
                             Respuesta = "",
                             AU = ""

@@ -73,13 +73,13 @@ namespace Welronia.Fpsico.Helpers
         public static string GetPreviousCodeId(string _codeIdParam = "")
         {
 
-            int addMCol = 0;
+            int removeCol = 0;
             var _newCodeId = String.IsNullOrEmpty(_codeIdParam) ? _codeId.ToCharArray() : _codeIdParam.ToCharArray();
             for (int i = _newCodeId.Length - 1; i >= 0; i--)
             {
                 if (_newCodeId[i] == 'A')
                 {
-                    addMCol = 1;
+                    removeCol = 1;
                     _newCodeId[i] = 'Z';
                 }
                 else if (_newCodeId[i] > 'A' && i == _newCodeId.Length - 1)
@@ -87,14 +87,14 @@ namespace Welronia.Fpsico.Helpers
                     _newCodeId[i]--;
                     break;
                 }
-                else if (addMCol == 1)
+                else if (removeCol == 1)
                 {
-                    addMCol = 0;
+                    removeCol = 0;
                     _newCodeId[i]--;
                     break;
                 }
             }
-            if (addMCol == 1)
+            if (removeCol == 1)
             {
                 if (_newCodeId.Length == 1)
                 {
