@@ -423,16 +423,16 @@ namespace Welronia.Fpsico.Helpers
                     if (rateGraph2.Height / 3 > pageContentHeight)
                     {
                         var restOfTheBitmap = rateGraph2;
-                        var slicketHeightFactor = 15;
-                        var slicketHeight = (int)(pageContentHeight * 3);
+                        var sliceHeightFactor = 15;
+                        var sliceHeight = (int)(pageContentHeight * 3);
                         do
                         {
-                            var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, 0, rateGraph2.Width, slicketHeight));
+                            var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, 0, rateGraph2.Width, sliceHeight));
                             tableRateQ.AddCell(rc.AddImage(newBitmap));
                             tableRateQ.AddCell(cell);
                             currentY = InsertTable(doc, writer, currentY, tableRateQ);
                             tableRateQ = new PdfPTable(1) { WidthPercentage = 100, TotalWidth = doc.PageSize.Width - 166 };
-                            restOfTheBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, slicketHeight - slicketHeightFactor, rateGraph2.Width, restOfTheBitmap.Height - slicketHeight + slicketHeightFactor));
+                            restOfTheBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, sliceHeight - sliceHeightFactor, rateGraph2.Width, restOfTheBitmap.Height - sliceHeight + sliceHeightFactor));
                         } while (restOfTheBitmap.Height / 3 > pageContentHeight);
                         tableRateQ.AddCell(rc.AddImage(restOfTheBitmap));
                     }
@@ -616,17 +616,17 @@ namespace Welronia.Fpsico.Helpers
                 if (varDetailGraph.Height / 3 > pageContentHeight)
                 {
                     var restOfTheBitmapPending = varDetailGraph;
-                    var slicketHeightFactorPending = 15;
-                    var slicketHeightPending = (int)(pageContentHeight * 3);
+                    var sliceHeightFactorPending = 15;
+                    var sliceHeightPending = (int)(pageContentHeight * 3);
 
                     do
                     {
-                        var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmapPending, new Rectangle(0, 0, varDetailGraph.Width, slicketHeightPending));
+                        var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmapPending, new Rectangle(0, 0, varDetailGraph.Width, sliceHeightPending));
                         tableComparativoDetalleGrafico.AddCell(rc.AddImage(newBitmap));
                         tableComparativoDetalleGrafico.AddCell(cell);
                         currentY = InsertTable(doc, writer, currentY, tableComparativoDetalleGrafico);
                         tableComparativoDetalleGrafico = CreateTextTable(doc, colsWidth);
-                        restOfTheBitmapPending = BitMapEditHelper.CropBitmap(restOfTheBitmapPending, new Rectangle(0, slicketHeightPending - slicketHeightFactorPending, varDetailGraph.Width, restOfTheBitmapPending.Height - slicketHeightPending + slicketHeightFactorPending));
+                        restOfTheBitmapPending = BitMapEditHelper.CropBitmap(restOfTheBitmapPending, new Rectangle(0, sliceHeightPending - sliceHeightFactorPending, varDetailGraph.Width, restOfTheBitmapPending.Height - sliceHeightPending + sliceHeightFactorPending));
                     } while (restOfTheBitmapPending.Height / 3 > pageContentHeight);
                     tableComparativoDetalleGrafico.AddCell(rc.AddImage(restOfTheBitmapPending));
                 }
@@ -823,16 +823,16 @@ namespace Welronia.Fpsico.Helpers
             {
                 var datosPregunta = lPreguntas.Where(x => x.Pregunta == question).Select(x => x).First();
 
-                var datosPreguntasParaMostr = datosPregunta.Pregunta;
+                var datosPreguntasParaMostrar = datosPregunta.Pregunta;
                 if (new List<string> { "19", "21", "22" }.Contains(datosPregunta.Code))
-                    datosPreguntasParaMostr = datosPregunta.Pregunta + " (Sólo a título descriptivo)";
+                    datosPreguntasParaMostrar = datosPregunta.Pregunta + " (Sólo a título descriptivo)";
 
                 var cod = lPreguntas.Where(x => x.Pregunta == question).Select(x => x.Code).First();
                 var lRespuestaPorPregunta = lPreguntas.OrderBy(x => x.AnswerId).Where(x => x.Pregunta == question).ToList();
 
                 // 2. Preguta n
                 table = CreateTextTable(doc, widths);
-                table.AddCell(rc.AddParagraph(doc, cod + " - " + datosPreguntasParaMostr, rc.FontNormal));
+                table.AddCell(rc.AddParagraph(doc, cod + " - " + datosPreguntasParaMostrar, rc.FontNormal));
                 currentY = InsertTable(doc, writer, currentY, table);
 
                 table = new PdfPTable(lAU.ToList().Count + 1);
@@ -939,16 +939,16 @@ namespace Welronia.Fpsico.Helpers
                 {
 
                     var restOfTheBitmap = detailGraph;
-                    var slicketHeightFactor = 15;
-                    var slicketHeight = (int)(contentPageHeight * 3);
+                    var sliceHeightFactor = 15;
+                    var sliceHeight = (int)(contentPageHeight * 3);
                     do
                     {
-                        var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, 0, detailGraph.Width, slicketHeight));
+                        var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, 0, detailGraph.Width, sliceHeight));
                         tableDetalles.AddCell(rc.AddImage(newBitmap));
                         tableDetalles.AddCell(cellEmpty);
                         currentY = InsertTable(doc, writer, currentY, tableDetalles);
                         tableDetalles = CreateTextTable(doc, widths);
-                        restOfTheBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, slicketHeight - slicketHeightFactor, detailGraph.Width, restOfTheBitmap.Height - slicketHeight + slicketHeightFactor));
+                        restOfTheBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, sliceHeight - sliceHeightFactor, detailGraph.Width, restOfTheBitmap.Height - sliceHeight + sliceHeightFactor));
                     } while (restOfTheBitmap.Height / 3 > contentPageHeight);
                     tableDetalles.AddCell(rc.AddImage(restOfTheBitmap));
                 }

@@ -743,9 +743,9 @@ namespace Welronia.Fpsico.Helpers
                                                                                         where lCodesExigenciasCognitivas.Contains(x.Code)
                                                                                         select x).ToList();
 
-                        List<string> lstPreguntasEncontradidsasCognitivas = (from x in lpreguntasCodesExigenciasCognitivas.OrderBy(x => x.QuestionId)
+                        List<string> lstPreguntasExigenciasEmocionales = (from x in lpreguntasCodesExigenciasCognitivas.OrderBy(x => x.QuestionId)
                                                                              select x.Pregunta).Distinct().ToList();
-                        currentY = WriteDatosPreguntas(doc, writer, currentY, widthsTotal, lpreguntasCodesExigenciasCognitivas, iSurveys, lstPreguntasEncontradidsasCognitivas);
+                        currentY = WriteDatosPreguntas(doc, writer, currentY, widthsTotal, lpreguntasCodesExigenciasCognitivas, iSurveys, lstPreguntasExigenciasEmocionales);
 
                         break;
                     default:
