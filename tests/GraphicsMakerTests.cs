@@ -29,6 +29,23 @@ namespace Welronia.Fpsico.Tests
             }
         }
 
+        [Fact]
+        public void ComparativeQuestionChartIsWhiteWithAGreyFrameOnlyWhenAskedForOne()
+        {
+            Color grey = Color.FromArgb(189, 189, 189), white = Color.FromArgb(255, 255, 255);
+
+            foreach (bool border in new[] { true, false })
+            {
+                using (Bitmap chart = GraphicsMaker.Comparativo.GetComparativeQuestionDetailImage(new List<string> { "Siempre", "Nunca" },
+                    new List<List<double>> { new List<double> { 50, 50 } }, new List<string> { "Unidad" }, "", 410, false, border))
+                {
+                    // The frame is three pixels wide.
+                    Assert.Equal((border ? grey : white).ToArgb(), chart.GetPixel(1, 1).ToArgb());
+                    Assert.Equal(white.ToArgb(), chart.GetPixel(4, 4).ToArgb());
+                }
+            }
+        }
+
         private static int BarLength(Bitmap chart, int y, string html)
         {
             Color colour = ColorTranslator.FromHtml(html);

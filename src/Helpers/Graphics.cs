@@ -12,6 +12,7 @@ namespace Welronia.Fpsico.Helpers
 {
     public class GraphicsMaker
     {
+        [ThreadStatic]
         static FpsicoModel _database;
 
         public const int iIncreaseResolutionFactor = 3;
@@ -68,6 +69,7 @@ namespace Welronia.Fpsico.Helpers
         {
             public static Bitmap GetMainFactorsImage(Study study, int width, ReportInfoAgrupado rInfo, List<Factor> lFactors, bool bTitle, bool bBorder)
             {
+                _database?.Dispose();
                 _database = new FpsicoModel();
                 List<ValoracionResumenEstudio> lValoracionFactors = rInfo.ValoracionesFactorsList(0);
 
@@ -115,6 +117,7 @@ namespace Welronia.Fpsico.Helpers
 
             public static Bitmap GetQuestionDetailImage(int width, int iSurveys, List<PreguntasPorFactor> lRespuestas, bool bTitle, bool bBorder)
             {
+                _database?.Dispose();
                 _database = new FpsicoModel();
                 List<string> listLeyenda = lRespuestas.OrderBy(x => x.AnswerTemplateId).Select(x => x.Respuesta).ToList();
                 List<List<double>> llistaValorsSituacions = new List<List<double>>();
@@ -152,6 +155,7 @@ namespace Welronia.Fpsico.Helpers
 
             public static Bitmap GetParticipationRate(Study study, int width, ReportInfo rInfo)
             {
+                _database?.Dispose();
                 _database = new FpsicoModel();
                 int iParticipating = rInfo.SurveyListToListId().Count;
                 short iPopulation = (short)_database.Studies.Where(x => x.StudyId == study.StudyId).Select(x => x.Population).SingleOrDefault().Value;
@@ -161,6 +165,7 @@ namespace Welronia.Fpsico.Helpers
 
             public static Bitmap GetParticipationRatePercent(Study study, int width, ReportInfo rInfo)
             {
+                _database?.Dispose();
                 _database = new FpsicoModel();
                 int iParticipating = rInfo.SurveyListToListId().Count;
                 short iPopulation = (short)_database.Studies.Where(x => x.StudyId == study.StudyId).Select(x => x.Population).SingleOrDefault().Value;
@@ -171,6 +176,7 @@ namespace Welronia.Fpsico.Helpers
 
             public static Bitmap GetParticipationRate_byVariable(Study study, Language language, int width, ReportInfo rInfo, Question q)
             {
+                _database?.Dispose();
                 _database = new FpsicoModel();
                 List<int> lSurveyId = rInfo.SurveyListToListId();
                 bool bByResults = lSurveyId.Count != _database.Surveys.Where(x => x.StudyId == study.StudyId).Count();
@@ -220,19 +226,19 @@ namespace Welronia.Fpsico.Helpers
 
                 }
 
-                StringFormat spf = new StringFormat();
+                using StringFormat spf = new StringFormat();
                 spf.LineAlignment = StringAlignment.Center;
                 spf.Alignment = StringAlignment.Center;
-                StringFormat spfLeyenda = new StringFormat();
+                using StringFormat spfLeyenda = new StringFormat();
                 spfLeyenda.LineAlignment = StringAlignment.Center;
                 spfLeyenda.Alignment = StringAlignment.Far;
-                StringFormat spfLeyendaLeft = new StringFormat();
+                using StringFormat spfLeyendaLeft = new StringFormat();
                 spfLeyendaLeft.LineAlignment = StringAlignment.Center;
                 spfLeyendaLeft.Alignment = StringAlignment.Near;
 
-                Brush blackBrush = new SolidBrush(Color.FromArgb(255,255,255));
-                Brush BoldBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
-                Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
+                using Brush blackBrush = new SolidBrush(Color.FromArgb(255,255,255));
+                using Brush BoldBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
+                using Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
 
                 double interval = 25 * iIncreaseResolutionFactor;
                 double height = 40 * iIncreaseResolutionFactor;
@@ -262,7 +268,7 @@ namespace Welronia.Fpsico.Helpers
                         {
                             gr.FillRectangle(blackBrush, new Rectangle(0, 0, imageWidthRes, height2));
                         }
-                        Pen pen = new Pen((Color.FromArgb(189, 189, 189)));
+                        using Pen pen = new Pen((Color.FromArgb(189, 189, 189)));
                         for (float lines = 5F, x = 0F; x <= lines; x++)
                         {
                             int current = (int)leftMargin + (int)x * (imageWidthRes - (int)(leftMargin + rightMargin)) / (int)lines;
@@ -304,7 +310,7 @@ namespace Welronia.Fpsico.Helpers
                             float start = (float)leftMargin;
                             for (int j = 0; j < llistaValorsSituacions.ElementAt(i).Count; j++)
                             {
-                                Brush colorBrush = new SolidBrush(colorList.ElementAt(j % colorList.Count));
+                                using Brush colorBrush = new SolidBrush(colorList.ElementAt(j % colorList.Count));
                                 float coordenadasIX = start;
                                 if (j > 0)
                                 {
@@ -332,7 +338,7 @@ namespace Welronia.Fpsico.Helpers
                         int iElemento = 0;
                         while (i < listLeyenda.Count)
                         {
-                            Brush colorBrush = new SolidBrush(colorList.ElementAt(i % colorList.Count));
+                            using Brush colorBrush = new SolidBrush(colorList.ElementAt(i % colorList.Count));
 
                             bool bBarraOTexto = iElemento % 2 == 0;
 
@@ -389,20 +395,21 @@ namespace Welronia.Fpsico.Helpers
                 colorList.Add(System.Drawing.ColorTranslator.FromHtml("#264569"));
                 colorList.Add(System.Drawing.ColorTranslator.FromHtml("#17375c"));
 
-                Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
-                Font titleDrawFont = new Font(new FontFamily("Arial"), 9 * iIncreaseResolutionFactor, FontStyle.Regular);
-                StringFormat spf = new StringFormat();
+                using Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using Font titleDrawFont = new Font(new FontFamily("Arial"), 9 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using StringFormat spf = new StringFormat();
                 spf.LineAlignment = StringAlignment.Center;
                 spf.Alignment = StringAlignment.Center;
-                StringFormat spfLeyenda = new StringFormat();
+                using StringFormat spfLeyenda = new StringFormat();
                 spfLeyenda.LineAlignment = StringAlignment.Center;
                 spfLeyenda.Alignment = StringAlignment.Far;
-                StringFormat spfLeyendaLeft = new StringFormat();
+                using StringFormat spfLeyendaLeft = new StringFormat();
                 spfLeyendaLeft.LineAlignment = StringAlignment.Center;
                 spfLeyendaLeft.Alignment = StringAlignment.Near;
 
-                Brush blackBrush = new SolidBrush(Color.FromArgb(255, 255, 255));
-                Brush BoldBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
+                using Brush blackBrush = new SolidBrush(Color.FromArgb(255, 255, 255));
+                using Brush BoldBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
+                using Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
 
                 double alturaBarraLeyenda = 20 * iIncreaseResolutionFactor;
                 double WIDTHBarraLeyenda = 30 * iIncreaseResolutionFactor;
@@ -424,7 +431,10 @@ namespace Welronia.Fpsico.Helpers
                     using (Brush figureBrush = new SolidBrush(Color.FromArgb(231, 231, 231)))
                     {
                         if (bBorder)
+                        {
+                            gr.FillRectangle(brush, new Rectangle(0, 0, imageWidthRes, height));
                             gr.FillRectangle(blackBrush, new Rectangle(iIncreaseResolutionFactor, iIncreaseResolutionFactor, imageWidthRes - 2 * iIncreaseResolutionFactor, height - 2 * iIncreaseResolutionFactor));
+                        }
                         else
                         {
                             gr.FillRectangle(blackBrush, new Rectangle(0, 0, imageWidthRes, height));
@@ -432,7 +442,7 @@ namespace Welronia.Fpsico.Helpers
 
 
 
-                        Pen pen = new Pen((Color.FromArgb(189, 189, 189)));
+                        using Pen pen = new Pen((Color.FromArgb(189, 189, 189)));
                         for (float lines = 5F, x = 0F; x <= lines; x++)
                         {
                             int current = (int)leftMargin + (int)x * (imageWidthRes - (int)(leftMargin + rightMargin)) / (int)lines;
@@ -475,7 +485,7 @@ namespace Welronia.Fpsico.Helpers
                             for (int j = 0; j < llistaValorsSituacions.ElementAt(i).Count; j++)
                             {
 
-                                Brush colorBrush = new SolidBrush(colorList.ElementAt(j % colorList.Count));
+                                using Brush colorBrush = new SolidBrush(colorList.ElementAt(j % colorList.Count));
 
                                 float coordenadasIX = start;
                                 if (j > 0)
@@ -505,7 +515,7 @@ namespace Welronia.Fpsico.Helpers
                         int iElemento = 0;
                         while (i < listLeyenda.Count)
                         {
-                            Brush colorBrush = new SolidBrush(colorList.ElementAt(i % colorList.Count));
+                            using Brush colorBrush = new SolidBrush(colorList.ElementAt(i % colorList.Count));
                             
 
                             bool bBarraOTexto = iElemento % 2 == 0;
@@ -533,7 +543,7 @@ namespace Welronia.Fpsico.Helpers
 
                             if (!bBarraOTexto)
                             {
-                                Font drawFontLeyenda = new Font(new FontFamily("Arial"), 4 * iIncreaseResolutionFactor, FontStyle.Regular);
+                                using Font drawFontLeyenda = new Font(new FontFamily("Arial"), 4 * iIncreaseResolutionFactor, FontStyle.Regular);
                                 gr.DrawString(listLeyenda.ElementAt(i), drawFontLeyenda, BoldBrush, rectangle,spf);
                                 i++;
 
@@ -559,23 +569,23 @@ namespace Welronia.Fpsico.Helpers
                 int imageWidthRes = imageWidth * iIncreaseResolutionFactor;
 
                 //FORMATO
-                Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
-                Font titleDrawFont = new Font(new FontFamily("Arial"), 10 * iIncreaseResolutionFactor, FontStyle.Regular);
-                StringFormat formatoCentro = new StringFormat();
+                using Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using Font titleDrawFont = new Font(new FontFamily("Arial"), 10 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using StringFormat formatoCentro = new StringFormat();
                 formatoCentro.LineAlignment = StringAlignment.Center;
                 formatoCentro.Alignment = StringAlignment.Center;
-                StringFormat formatoDerecha = new StringFormat();
+                using StringFormat formatoDerecha = new StringFormat();
                 formatoDerecha.LineAlignment = StringAlignment.Center;
                 formatoDerecha.Alignment = StringAlignment.Far;
-                StringFormat formatoIzquierda = new StringFormat();
+                using StringFormat formatoIzquierda = new StringFormat();
                 formatoIzquierda.LineAlignment = StringAlignment.Center;
                 formatoIzquierda.Alignment = StringAlignment.Near;
 
 
-                Brush brushBlanco = new SolidBrush(Color.FromArgb(255, 255, 255));
-                Brush brushNegro = new SolidBrush(Color.FromArgb(0, 0, 0));
-                Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
-                Brush colorBrush = new SolidBrush(Color.FromArgb(79, 129, 189));
+                using Brush brushBlanco = new SolidBrush(Color.FromArgb(255, 255, 255));
+                using Brush brushNegro = new SolidBrush(Color.FromArgb(0, 0, 0));
+                using Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
+                using Brush colorBrush = new SolidBrush(Color.FromArgb(79, 129, 189));
 
 
                 //DIMENSION
@@ -591,7 +601,7 @@ namespace Welronia.Fpsico.Helpers
 
 
                 //VALOR MAXIMO
-                int valorMaximo = llistaValors.Max(x => x.value);
+                int valorMaximo = Math.Max(1, llistaValors.Max(x => x.value));
 
 
                 // Bitmpa
@@ -611,7 +621,7 @@ namespace Welronia.Fpsico.Helpers
 
 
                     //PUNTOS de referencia
-                    Pen arcPen = new Pen(Color.FromArgb(189, 189, 189));
+                    using Pen arcPen = new Pen(Color.FromArgb(189, 189, 189));
 
                     //valor maximo que se muestra en la grafica
                     int cuadriculas = 5;
@@ -677,23 +687,23 @@ namespace Welronia.Fpsico.Helpers
                 int imageWidthRes = imageWidth * iIncreaseResolutionFactor;
 
                 //FORMATO
-                Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
-                Font titleDrawFont = new Font(new FontFamily("Arial"), 10 * iIncreaseResolutionFactor, FontStyle.Regular);
-                StringFormat formatoCentro = new StringFormat();
+                using Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using Font titleDrawFont = new Font(new FontFamily("Arial"), 10 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using StringFormat formatoCentro = new StringFormat();
                 formatoCentro.LineAlignment = StringAlignment.Center;
                 formatoCentro.Alignment = StringAlignment.Center;
-                StringFormat formatoDerecha = new StringFormat();
+                using StringFormat formatoDerecha = new StringFormat();
                 formatoDerecha.LineAlignment = StringAlignment.Center;
                 formatoDerecha.Alignment = StringAlignment.Far;
-                StringFormat formatoIzquierda = new StringFormat();
+                using StringFormat formatoIzquierda = new StringFormat();
                 formatoIzquierda.LineAlignment = StringAlignment.Center;
                 formatoIzquierda.Alignment = StringAlignment.Near;
 
 
-                Brush brushBlanco = new SolidBrush(Color.FromArgb(255, 255, 255));
-                Brush brushNegro = new SolidBrush(Color.FromArgb(0, 0, 0));
-                Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
-                Brush colorBrush = new SolidBrush(Color.FromArgb(79, 129, 189));
+                using Brush brushBlanco = new SolidBrush(Color.FromArgb(255, 255, 255));
+                using Brush brushNegro = new SolidBrush(Color.FromArgb(0, 0, 0));
+                using Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
+                using Brush colorBrush = new SolidBrush(Color.FromArgb(79, 129, 189));
 
 
                 //DIMENSION
@@ -709,7 +719,7 @@ namespace Welronia.Fpsico.Helpers
 
 
                 //VALOR MAXIMO
-                int valorMaximo = llistaValors.Max(x => (int)x.value);
+                int valorMaximo = (int)Math.Ceiling(llistaValors.Max(x => x.value));
 
 
                 // Bitmpa
@@ -729,7 +739,7 @@ namespace Welronia.Fpsico.Helpers
 
 
                     //PUNTOS de referencia
-                    Pen arcPen = new Pen(Color.FromArgb(189, 189, 189));
+                    using Pen arcPen = new Pen(Color.FromArgb(189, 189, 189));
 
                     //valor maximo que se muestra en la grafica
                     int cuadriculas = 5;
@@ -849,6 +859,7 @@ namespace Welronia.Fpsico.Helpers
 
             public static List<Bitmap> GetComparativoResumenImage(int width, ReportInfoComparativo rInfo, List<Factor> lFactors, List<string> lAU)
             {
+                _database?.Dispose();
                 _database = new FpsicoModel();
 
 
@@ -882,15 +893,15 @@ namespace Welronia.Fpsico.Helpers
                 int imageWidthRes = imageWidth * iIncreaseResolutionFactor;
 
                 //FORMATO
-                Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
-                Font titleDrawFont = new Font(new FontFamily("Arial"), 8 * iIncreaseResolutionFactor, FontStyle.Regular);
-                StringFormat formatoCentro = new StringFormat() { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Center };
+                using Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using Font titleDrawFont = new Font(new FontFamily("Arial"), 8 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using StringFormat formatoCentro = new StringFormat() { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Center };
 
-                Brush brushBlanco = new SolidBrush(Color.FromArgb(255, 255, 255));
-                Brush brushNegro = new SolidBrush(Color.FromArgb(0, 0, 0));
-                Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
-                Brush colorBrush = new SolidBrush(ColorTranslator.FromHtml("#A6A6A6"));
-                Brush colorBrush2 = new SolidBrush(ColorTranslator.FromHtml("#D9D9D9"));
+                using Brush brushBlanco = new SolidBrush(Color.FromArgb(255, 255, 255));
+                using Brush brushNegro = new SolidBrush(Color.FromArgb(0, 0, 0));
+                using Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
+                using Brush colorBrush = new SolidBrush(ColorTranslator.FromHtml("#A6A6A6"));
+                using Brush colorBrush2 = new SolidBrush(ColorTranslator.FromHtml("#D9D9D9"));
 
                 //DIMENSION
                 int WIDTH_BARRA_HORIZONTAL = 20 * iIncreaseResolutionFactor;
@@ -926,7 +937,7 @@ namespace Welronia.Fpsico.Helpers
 
 
                     //PUNTOS de referencia
-                    Pen arcPen = new Pen(Color.FromArgb(189, 189, 189));
+                    using Pen arcPen = new Pen(Color.FromArgb(189, 189, 189));
                     int cuadriculas = 5;
                     int numeroBarras = 100 / cuadriculas;
                     int valorMaximo = numeroBarras * cuadriculas;
@@ -964,7 +975,7 @@ namespace Welronia.Fpsico.Helpers
                         int amplada = MARGEN_IZQUIERDO;
                         int longitud = WIDTH_BARRA_HORIZONTAL * factorCorreccionAltura;
                         RectangleF nombreRectangle = new RectangleF(coordenadasY, coordenadasX, amplada, longitud);
-                        StringFormat formatoDerecha = new StringFormat() { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Far };
+                        using StringFormat formatoDerecha = new StringFormat() { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Far };
                         if (llistaValors != null && llistaValors.Count > i)
                         {
                             gr.DrawString(llistaValors.ElementAt(i).label, drawFont, brushNegro, nombreRectangle, formatoDerecha);
@@ -988,6 +999,7 @@ namespace Welronia.Fpsico.Helpers
 
             public static Bitmap GetComparativoFactorsImage(Study Study, int width, ReportInfoComparativo rInfo, Factor factor, bool bTitle, bool bBorder, List<string> lAU)
             {
+                _database?.Dispose();
                 _database = new FpsicoModel();
                 List<ComparativoResumen> lComparativoResumen = rInfo.ComparativoResumen();
 
@@ -1050,18 +1062,18 @@ namespace Welronia.Fpsico.Helpers
                 colorList.Add(System.Drawing.ColorTranslator.FromHtml("#ffbf00"));
                 colorList.Add(System.Drawing.ColorTranslator.FromHtml("#ff0000"));
 
-                Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
-                Font titleDrawFont = new Font(new FontFamily("Arial"), 10 * iIncreaseResolutionFactor, FontStyle.Regular);
-                StringFormat spf = new StringFormat();
+                using Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using Font titleDrawFont = new Font(new FontFamily("Arial"), 10 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using StringFormat spf = new StringFormat();
                 spf.LineAlignment = StringAlignment.Center;
                 spf.Alignment = StringAlignment.Center;
-                StringFormat spfLeyenda = new StringFormat();
+                using StringFormat spfLeyenda = new StringFormat();
                 spfLeyenda.LineAlignment = StringAlignment.Center;
                 spfLeyenda.Alignment = StringAlignment.Far;
 
-                Brush blackBrush = new SolidBrush(Color.FromArgb(255, 255, 255));
-                Brush BoldBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
-                Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
+                using Brush blackBrush = new SolidBrush(Color.FromArgb(255, 255, 255));
+                using Brush BoldBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
+                using Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
 
                 double interval = 15 * iIncreaseResolutionFactor;
                 double height = 30 * iIncreaseResolutionFactor;
@@ -1096,7 +1108,7 @@ namespace Welronia.Fpsico.Helpers
 
 
 
-                        Pen pen = new Pen((Color.FromArgb(189, 189, 189)));
+                        using Pen pen = new Pen((Color.FromArgb(189, 189, 189)));
                         for (float lines = 5F, x = 0F; x <= lines; x++)
                         {
                             int current = (int)leftMargin + (int)x * (imageWidthRes - (int)(leftMargin + rightMargin)) / (int)lines;
@@ -1138,7 +1150,7 @@ namespace Welronia.Fpsico.Helpers
                             float start = (float)leftMargin;
                             for (int j = 0; j < llistaValorsSituacions.ElementAt(i).Count; j++)
                             {
-                                Brush colorBrush = new SolidBrush(colorList.ElementAt(j % colorList.Count));
+                                using Brush colorBrush = new SolidBrush(colorList.ElementAt(j % colorList.Count));
                                 float coordenadasIX = start;
                                 if (j > 0)
                                 {
@@ -1166,7 +1178,7 @@ namespace Welronia.Fpsico.Helpers
                         int iElemento = 0;
                         while (i < listLeyenda.Count)
                         {
-                            Brush colorBrush = new SolidBrush(colorList.ElementAt(i % colorList.Count));
+                            using Brush colorBrush = new SolidBrush(colorList.ElementAt(i % colorList.Count));
 
                             bool bBarraOTexto = iElemento % 2 == 0;
 
@@ -1241,14 +1253,14 @@ namespace Welronia.Fpsico.Helpers
                 colorList.Add(System.Drawing.ColorTranslator.FromHtml("#264569"));
                 colorList.Add(System.Drawing.ColorTranslator.FromHtml("#17375c"));
 
-                Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
-                Font titleDrawFont = new Font(new FontFamily("Arial"), 10 * iIncreaseResolutionFactor, FontStyle.Regular);
-                StringFormat spf = new StringFormat() { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Center };
-                StringFormat spfLeyenda = new StringFormat() { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Far };
+                using Font drawFont = new Font(new FontFamily("Arial"), 6 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using Font titleDrawFont = new Font(new FontFamily("Arial"), 10 * iIncreaseResolutionFactor, FontStyle.Regular);
+                using StringFormat spf = new StringFormat() { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Center };
+                using StringFormat spfLeyenda = new StringFormat() { LineAlignment = StringAlignment.Center, Alignment = StringAlignment.Far };
 
-                Brush blackBrush = new SolidBrush(Color.FromArgb(255, 255, 255));
-                Brush BoldBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
-                Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
+                using Brush blackBrush = new SolidBrush(Color.FromArgb(255, 255, 255));
+                using Brush BoldBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
+                using Brush brush = new SolidBrush(Color.FromArgb(189, 189, 189));
 
                 double interval = 10 * iIncreaseResolutionFactor;
                 double height = 20 * iIncreaseResolutionFactor;
@@ -1271,16 +1283,17 @@ namespace Welronia.Fpsico.Helpers
                     {
                         if (bBorder)
                         {
+                            gr.FillRectangle(brush, new Rectangle(0, 0, imageWidthRes, height2));
                             gr.FillRectangle(blackBrush, new Rectangle(iIncreaseResolutionFactor, iIncreaseResolutionFactor, imageWidthRes - 2 * iIncreaseResolutionFactor, height2 - 2 * iIncreaseResolutionFactor));
                         }
                         else
                         {
-                            gr.FillRectangle(brush, new Rectangle(0, 0, imageWidthRes, height2));
+                            gr.FillRectangle(blackBrush, new Rectangle(0, 0, imageWidthRes, height2));
                         }
 
 
 
-                        Pen pen = new Pen((Color.FromArgb(189, 189, 189)));
+                        using Pen pen = new Pen((Color.FromArgb(189, 189, 189)));
                         for (float lines = 5F, x = 0F; x <= lines; x++)
                         {
                             int current = (int)leftMargin + (int)x * (imageWidthRes - (int)(leftMargin + topMargin)) / (int)lines;
@@ -1322,7 +1335,7 @@ namespace Welronia.Fpsico.Helpers
                             float start = (float)leftMargin;
                             for (int j = 0; j < llistaValorsSituacions.ElementAt(i).Count; j++)
                             {
-                                Brush colorBrush = new SolidBrush(colorList.ElementAt(j % colorList.Count));
+                                using Brush colorBrush = new SolidBrush(colorList.ElementAt(j % colorList.Count));
 
                                 float coordenadasIX = start;
                                 if (j > 0)
@@ -1347,7 +1360,7 @@ namespace Welronia.Fpsico.Helpers
 
                         while (i < listLeyenda.Count)
                         {
-                            Brush colorBrush = new SolidBrush(colorList.ElementAt(i % colorList.Count));
+                            using Brush colorBrush = new SolidBrush(colorList.ElementAt(i % colorList.Count));
 
                             bool bBarraOTexto = iElemento % 2 == 0;
 

@@ -549,6 +549,8 @@ namespace Welronia.Fpsico.Helpers
             return tempresult;
         }
 
+        private const int ERROR_SHARING_VIOLATION = unchecked((int)0x80070020);
+
         /// <summary>
         /// Encripta un documento PDF 
         /// </summary>
@@ -575,8 +577,9 @@ namespace Welronia.Fpsico.Helpers
                         fs.Close();
                     }
                 }
-                catch (IOException ex)
+                catch (IOException ex) when (ex.HResult == ERROR_SHARING_VIOLATION)
                 {
+                    // El fichero está abierto en otro programa: se prueba con otro nombre.
                     App.LogCurrentException(ex);
                     sPdfNew = p + " (" + i + ")";
                     i++;
