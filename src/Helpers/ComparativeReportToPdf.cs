@@ -78,6 +78,8 @@ namespace Welronia.Fpsico.Helpers
             ResourceDictionary = new ResourceDictionary() { Source = App.GetLanguageUri(Language.Code) };
 
             _database = new FpsicoModel();
+            string tempFile = Path.GetTempFileName();
+            string tempFile2 = Path.GetTempFileName();
 
             try
             {
@@ -116,8 +118,6 @@ namespace Welronia.Fpsico.Helpers
                     string sUA = sUaName;
                     string sFiltro = ObtenerTextoFiltro(languageId, parameters);
                     string localTemplatepathFile = AppDomain.CurrentDomain.BaseDirectory + "\\" + ResourceDictionary["PdfReportComparativoTemplate"];
-                    string tempFile = Path.GetTempFileName();
-                    string tempFile2 = Path.GetTempFileName();
                     string outputPDFPath = sFileName;
                     int numPaginas = 0;
 
@@ -158,16 +158,6 @@ namespace Welronia.Fpsico.Helpers
                     UpdateTemplate(localTemplatepathFile, tempFile, sUA, sFiltro, numPaginas, Path.GetFileNameWithoutExtension(sFileName));
 
                     rc.MergeAndEncrypt(tempFile, tempFile2, outputPDFPath, "ERP Informe comparativo");
-
-                    try
-                    {
-                        System.IO.File.Delete(tempFile);
-                        System.IO.File.Delete(tempFile2);
-                    }
-                    catch (Exception y)
-                    {
-                        App.LogCurrentException(y);
-                    }
                 }
                 else
                 {
@@ -189,6 +179,16 @@ namespace Welronia.Fpsico.Helpers
             }
             finally
             {
+                _database.Dispose();
+                try
+                {
+                    System.IO.File.Delete(tempFile);
+                    System.IO.File.Delete(tempFile2);
+                }
+                catch (Exception y)
+                {
+                    App.LogCurrentException(y);
+                }
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     ProgressProperties.ShowProgress = false;
@@ -216,8 +216,8 @@ namespace Welronia.Fpsico.Helpers
             PdfReader reader = new PdfReader(localTemplatepathFile);
 
             //Creates a PdfStamper instance.
-            PdfStamper stamper = new PdfStamper(reader, new FileStream(
-                        filePath, FileMode.Create)) { RotateContents = false };
+            using FileStream output = new FileStream(filePath, FileMode.Create);
+            PdfStamper stamper = new PdfStamper(reader, output) { RotateContents = false };
 
             PdfContentByte pdfContentByte;
 
@@ -384,13 +384,13 @@ namespace Welronia.Fpsico.Helpers
                 ProgressProperties.ProgressMessage = "Generando el gráfico \"Tasa de participación\"...";
             }), DispatcherPriority.Send);
             PdfPTable tableRate = CreateTextTable(doc, colsWidth);
-            var rateGraph = GraphicsMaker.Agrupado.GetParticipationRate(study, 430, rInfo);
+            using var rateGraph = GraphicsMaker.Agrupado.GetParticipationRate(study, 430, rInfo);
             tableRate.AddCell(rc.AddImage(rateGraph));
             currentY = InsertTable(doc, writer, currentY, tableRate);
             currentY = currentY - ContentSpacingAfterTable * 2;
 
             PdfPTable tableRatePercent = CreateTextTable(doc, colsWidth);
-            var rateGraphPercent = GraphicsMaker.Agrupado.GetParticipationRatePercent(study, 430, rInfo);
+            using var rateGraphPercent = GraphicsMaker.Agrupado.GetParticipationRatePercent(study, 430, rInfo);
             tableRatePercent.AddCell(rc.AddImage(rateGraphPercent));
             currentY = InsertTable(doc, writer, currentY, tableRatePercent);
             currentY = currentY - ContentSpacingAfterTable * 2;
@@ -411,7 +411,7 @@ namespace Welronia.Fpsico.Helpers
             {
                 try
                 {
-                    var rateGraph2 = GraphicsMaker.Agrupado.GetParticipationRate_byVariable(study, Language, 430, rInfo, question);
+                    using var rateGraph2 = GraphicsMaker.Agrupado.GetParticipationRate_byVariable(study, Language, 430, rInfo, question);
                     if (tableRateQ.TotalHeight + rateGraph2.Height / 3 > pageContentHeight)
                     {
                         tableRateQ.AddCell(cell);
@@ -427,14 +427,17 @@ namespace Welronia.Fpsico.Helpers
                         var sliceHeight = (int)(pageContentHeight * 3);
                         do
                         {
-                            var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, 0, rateGraph2.Width, sliceHeight));
+                            using var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, 0, rateGraph2.Width, sliceHeight));
                             tableRateQ.AddCell(rc.AddImage(newBitmap));
                             tableRateQ.AddCell(cell);
                             currentY = InsertTable(doc, writer, currentY, tableRateQ);
                             tableRateQ = new PdfPTable(1) { WidthPercentage = 100, TotalWidth = doc.PageSize.Width - 166 };
+                            var previousBitmap = restOfTheBitmap;
                             restOfTheBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, sliceHeight - sliceHeightFactor, rateGraph2.Width, restOfTheBitmap.Height - sliceHeight + sliceHeightFactor));
+                            if (previousBitmap != rateGraph2) previousBitmap.Dispose();
                         } while (restOfTheBitmap.Height / 3 > pageContentHeight);
                         tableRateQ.AddCell(rc.AddImage(restOfTheBitmap));
+                        restOfTheBitmap.Dispose();
                     }
                     else
                     {
@@ -445,6 +448,11 @@ namespace Welronia.Fpsico.Helpers
                 catch (Exception ex)
                 {
                     App.LogCurrentException(ex);
+                    // Los gráficos ya reunidos se escriben antes de seguir con la siguiente pregunta.
+                    if (tableRateQ.TotalHeight > 0)
+                    {
+                        currentY = InsertTable(doc, writer, currentY, tableRateQ);
+                    }
                     tableRateQ = new PdfPTable(1) { WidthPercentage = 100, TotalWidth = doc.PageSize.Width - 166 };
                 }
             }
@@ -498,6 +506,7 @@ namespace Welronia.Fpsico.Helpers
                     tableComparativoResumen.TotalWidth = doc.PageSize.Width - 166;
                 }
                 tableComparativoResumen.AddCell(rc.AddImage(comparativoResumen));
+                comparativoResumen.Dispose();
                 k++;
             }
 
@@ -612,7 +621,7 @@ namespace Welronia.Fpsico.Helpers
                 currentY = InsertTable(doc, writer, currentY, tableComparativoDetalleTitulo);
 
                 PdfPTable tableComparativoDetalleGrafico = CreateTextTable(doc, colsWidth);
-                var varDetailGraph = GraphicsMaker.Comparativo.GetComparativoFactorsImage(study, 430, rInfo, factor.Where(x => x.FactorId == itemFactor.FactorId).OrderBy(x => x.FactorId).Select(x => x).SingleOrDefault(), true, true, AnswerSingle);
+                using var varDetailGraph = GraphicsMaker.Comparativo.GetComparativoFactorsImage(study, 430, rInfo, factor.Where(x => x.FactorId == itemFactor.FactorId).OrderBy(x => x.FactorId).Select(x => x).SingleOrDefault(), true, true, AnswerSingle);
                 if (varDetailGraph.Height / 3 > pageContentHeight)
                 {
                     var restOfTheBitmapPending = varDetailGraph;
@@ -621,14 +630,17 @@ namespace Welronia.Fpsico.Helpers
 
                     do
                     {
-                        var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmapPending, new Rectangle(0, 0, varDetailGraph.Width, sliceHeightPending));
+                        using var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmapPending, new Rectangle(0, 0, varDetailGraph.Width, sliceHeightPending));
                         tableComparativoDetalleGrafico.AddCell(rc.AddImage(newBitmap));
                         tableComparativoDetalleGrafico.AddCell(cell);
                         currentY = InsertTable(doc, writer, currentY, tableComparativoDetalleGrafico);
                         tableComparativoDetalleGrafico = CreateTextTable(doc, colsWidth);
+                        var previousBitmap = restOfTheBitmapPending;
                         restOfTheBitmapPending = BitMapEditHelper.CropBitmap(restOfTheBitmapPending, new Rectangle(0, sliceHeightPending - sliceHeightFactorPending, varDetailGraph.Width, restOfTheBitmapPending.Height - sliceHeightPending + sliceHeightFactorPending));
+                        if (previousBitmap != varDetailGraph) previousBitmap.Dispose();
                     } while (restOfTheBitmapPending.Height / 3 > pageContentHeight);
                     tableComparativoDetalleGrafico.AddCell(rc.AddImage(restOfTheBitmapPending));
+                    restOfTheBitmapPending.Dispose();
                 }
                 else
                 {
@@ -934,7 +946,7 @@ namespace Welronia.Fpsico.Helpers
                 PdfPTable tableDetalles = CreateTextTable(doc, widths);
                 currentY -= ContentSpacingAfterTable * 2;
                 
-                var detailGraph = GraphicsMaker.Comparativo.GetComparativeQuestionDetailImage(lDatosPreguntasPorRespuestaXY, dataPercentB2, dataPercent, "", 410, false, true);
+                using var detailGraph = GraphicsMaker.Comparativo.GetComparativeQuestionDetailImage(lDatosPreguntasPorRespuestaXY, dataPercentB2, dataPercent, "", 410, false, true);
                 if (detailGraph.Height / 3 > contentPageHeight)
                 {
 
@@ -943,14 +955,17 @@ namespace Welronia.Fpsico.Helpers
                     var sliceHeight = (int)(contentPageHeight * 3);
                     do
                     {
-                        var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, 0, detailGraph.Width, sliceHeight));
+                        using var newBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, 0, detailGraph.Width, sliceHeight));
                         tableDetalles.AddCell(rc.AddImage(newBitmap));
                         tableDetalles.AddCell(cellEmpty);
                         currentY = InsertTable(doc, writer, currentY, tableDetalles);
                         tableDetalles = CreateTextTable(doc, widths);
+                        var previousBitmap = restOfTheBitmap;
                         restOfTheBitmap = BitMapEditHelper.CropBitmap(restOfTheBitmap, new Rectangle(0, sliceHeight - sliceHeightFactor, detailGraph.Width, restOfTheBitmap.Height - sliceHeight + sliceHeightFactor));
+                        if (previousBitmap != detailGraph) previousBitmap.Dispose();
                     } while (restOfTheBitmap.Height / 3 > contentPageHeight);
                     tableDetalles.AddCell(rc.AddImage(restOfTheBitmap));
+                    restOfTheBitmap.Dispose();
                 }
                 else
                 {
@@ -1017,7 +1032,7 @@ namespace Welronia.Fpsico.Helpers
         private string ObtenerTextoFiltro(int languageId, ObservableCollection<AdminGeneralReportParam> parameters)
         {
             string ret = "";
-            FpsicoModel _database = new FpsicoModel();
+            using FpsicoModel _database = new FpsicoModel();
 
             foreach (var item in parameters)
             {

@@ -60,6 +60,8 @@ namespace Welronia.Fpsico.Helpers
 
         public async override System.Threading.Tasks.Task Generate(Study study, string sFileName, int languageId, ObservableCollection<AdminGeneralReportParam> parameters, ReportInfoAgrupado rInfoAgrup, string sUaName = "", int selectedAnalysisUnitId = 0)
         {
+            string newFile = Path.GetTempFileName();
+            string createdPdfFile = System.IO.Path.GetTempFileName();
             try
             {
                 #region OPEN INITIAL TASKS
@@ -112,8 +114,6 @@ namespace Welronia.Fpsico.Helpers
 
                     // We get the path to the file containing the template:
                     string pdfTemplate = System.AppDomain.CurrentDomain.BaseDirectory + "\\" + ResourceDictionary["PdfReportAgrupadoTemplate"] as string;
-                    string newFile = Path.GetTempFileName();
-                    string createdPdfFile = System.IO.Path.GetTempFileName();
 
                     string finalReportFile = sFileName;
 
@@ -184,17 +184,6 @@ namespace Welronia.Fpsico.Helpers
                     ), DispatcherPriority.Send);
 
                     rc.MergeAndEncrypt(newFile, createdPdfFile, finalReportFile, "ERP Informe agrupado");
-
-                    // The temporary files must be deleted
-                    try
-                    {
-                        File.Delete(newFile);
-                        File.Delete(createdPdfFile);
-                    }
-                    catch (Exception ex)
-                    {
-                        App.LogCurrentException(ex);
-                    }
                     #endregion
                 }
                 else
@@ -217,6 +206,17 @@ namespace Welronia.Fpsico.Helpers
             }
             finally
             {
+                _database?.Dispose();
+                // The temporary files must be deleted
+                try
+                {
+                    File.Delete(newFile);
+                    File.Delete(createdPdfFile);
+                }
+                catch (Exception ex)
+                {
+                    App.LogCurrentException(ex);
+                }
                 Application.Current.Dispatcher.Invoke(new Action(
                     () =>
                     {
@@ -235,8 +235,8 @@ namespace Welronia.Fpsico.Helpers
         {
             PdfReader reader = new PdfReader(localTemplatepathFile);
 
-            PdfStamper stamper = new PdfStamper(reader, new FileStream(
-                    filePath, FileMode.Create))
+            using FileStream output = new FileStream(filePath, FileMode.Create);
+            PdfStamper stamper = new PdfStamper(reader, output)
             {
                 RotateContents = false
             };
@@ -389,7 +389,7 @@ namespace Welronia.Fpsico.Helpers
             ), DispatcherPriority.Send);
 
             table = CreateTextTable(doc, widthsTotal);
-            Bitmap chartParticipation = GraphicsMaker.Agrupado.GetParticipationRate(study, 430, rInfo);
+            using Bitmap chartParticipation = GraphicsMaker.Agrupado.GetParticipationRate(study, 430, rInfo);
             
             table.AddCell(rc.AddImage(chartParticipation));
             currentY = InsertTable(doc, writer, currentY, table);
@@ -409,7 +409,7 @@ namespace Welronia.Fpsico.Helpers
             ), DispatcherPriority.Send);
 
             PdfPTable table3 = CreateTextTable(doc, widthsTotal);
-            Bitmap chartParticipation3 = GraphicsMaker.Agrupado.GetParticipationRatePercent(study, 430, rInfo);
+            using Bitmap chartParticipation3 = GraphicsMaker.Agrupado.GetParticipationRatePercent(study, 430, rInfo);
             table3.AddCell(rc.AddImage(chartParticipation3));
             currentY = InsertTable(doc, writer, currentY, table3);
 
@@ -446,7 +446,7 @@ namespace Welronia.Fpsico.Helpers
             {
                 try
                 {
-                    Bitmap questionVarChart = GraphicsMaker.Agrupado.GetParticipationRate_byVariable(study, this.Language, 430, rInfo, question);
+                    using Bitmap questionVarChart = GraphicsMaker.Agrupado.GetParticipationRate_byVariable(study, this.Language, 430, rInfo, question);
                     if ((tableVar.TotalHeight + (questionVarChart.Height / 3)) > fNewPageYBottomLimit)
                     {
                         tableVar.AddCell(CellSpacing);
@@ -465,7 +465,7 @@ namespace Welronia.Fpsico.Helpers
                         Int32 newY = (Int32)(fNewPageYBottomLimit * 3);
                         do
                         {
-                            Bitmap cropped = BitMapEditHelper.CropBitmap(subBitmap, new System.Drawing.Rectangle(0, 0, questionVarChart.Width, newY));
+                            using Bitmap cropped = BitMapEditHelper.CropBitmap(subBitmap, new System.Drawing.Rectangle(0, 0, questionVarChart.Width, newY));
                             tableVar.AddCell(rc.AddImage(cropped));
                             tableVar.AddCell(CellSpacing);
                             currentY = InsertTable(doc, writer, currentY, tableVar);
@@ -474,11 +474,14 @@ namespace Welronia.Fpsico.Helpers
                                 WidthPercentage = 100,
                                 TotalWidth = doc.PageSize.Width - 2 * ContentMarginLeft
                             };
+                            Bitmap previousBitmap = subBitmap;
                             subBitmap = BitMapEditHelper.CropBitmap(subBitmap, new System.Drawing.Rectangle(0, (newY - margin), 
                                                                                 questionVarChart.Width, subBitmap.Height - newY + margin));
+                            if (previousBitmap != questionVarChart) previousBitmap.Dispose();
                         }
                         while ((subBitmap.Height / 3) > fNewPageYBottomLimit);
                         tableVar.AddCell(rc.AddImage(subBitmap));
+                        subBitmap.Dispose();
                     }
                     else
                     {
@@ -489,6 +492,11 @@ namespace Welronia.Fpsico.Helpers
                 catch (Exception e)
                 {
                     App.LogCurrentException(e);
+                    // The charts already gathered are written before going on with the next question.
+                    if (tableVar.TotalHeight > 0)
+                    {
+                        currentY = InsertTable(doc, writer, currentY, tableVar);
+                    }
                     tableVar = new PdfPTable(1)
                     {
                         WidthPercentage = 100,
@@ -533,7 +541,7 @@ namespace Welronia.Fpsico.Helpers
 
             List<Factor> factors = (from s in App.Current.DB.Factors.OrderBy(x => x.FactorId).Select(x => x) select s).ToList();
 
-            Bitmap chartMainFactors = GraphicsMaker.Agrupado.GetMainFactorsImage(study, 430, rInfo, factors, true, true);
+            using Bitmap chartMainFactors = GraphicsMaker.Agrupado.GetMainFactorsImage(study, 430, rInfo, factors, true, true);
             PdfPTable table1 = CreateTextTable(doc, widthsTotal);
             table1.AddCell(rc.AddImage(chartMainFactors));
             currentY = InsertTable(doc, writer, currentY, table1);
@@ -573,7 +581,7 @@ namespace Welronia.Fpsico.Helpers
                 #region FACTOR BAR CHART
                 // We add a cell with the factor chart
                 PdfPTable tableFactorChart = CreateTextTable(doc, widthsTotal);
-                Bitmap oneFactorChart = GraphicsMaker.Agrupado.GetOneFactorImage(430, rInfo, zoneList, factor.FactorId, factor.Code, factor.Description, true, true);
+                using Bitmap oneFactorChart = GraphicsMaker.Agrupado.GetOneFactorImage(430, rInfo, zoneList, factor.FactorId, factor.Code, factor.Description, true, true);
                 tableFactorChart.AddCell(rc.AddImage(oneFactorChart));
                 currentY = InsertTable(doc, writer, currentY, tableFactorChart);
                 #endregion
@@ -828,7 +836,7 @@ namespace Welronia.Fpsico.Helpers
                 tablePresentacionDatos.AddCell(tableData);
 
                 PdfPTable tableGraph = CreateTextTable(doc, widths);
-                Bitmap questionBarChart = GraphicsMaker.Agrupado.GetQuestionDetailImage(280,
+                using Bitmap questionBarChart = GraphicsMaker.Agrupado.GetQuestionDetailImage(280,
                                                                                         iSurveys,
                                                                                         (from x in lPreguntas.OrderBy(x => x.AnswerTemplateId) where x.Pregunta == question select x).ToList()
                                                                                         , false,true);
@@ -888,7 +896,7 @@ namespace Welronia.Fpsico.Helpers
         public string ObtenerTextoFiltro(int languageId, ObservableCollection<AdminGeneralReportParam> parameters)
         {
             var sFilterText = "";
-            FpsicoModel DB = new FpsicoModel();
+            using FpsicoModel DB = new FpsicoModel();
             foreach (var param in parameters)
             {
                 if (param.SelectedAnswerId != 0)

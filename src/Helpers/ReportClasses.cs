@@ -491,7 +491,8 @@ namespace Welronia.Fpsico.Helpers
         {
             string temp = Path.GetTempFileName();
             Document document = new Document();
-            PdfCopy pdfcpy = new PdfCopy(document, new FileStream(temp, FileMode.Create));
+            using FileStream tempStream = new FileStream(temp, FileMode.Create);
+            PdfCopy pdfcpy = new PdfCopy(document, tempStream);
             document.Open();
             PdfReader p1 = new PdfReader(pdf1);
             for (int j = 1; j <= p1.NumberOfPages; j++)
@@ -680,7 +681,7 @@ namespace Welronia.Fpsico.Helpers
                 encoder.Frames.Add(BitmapFrame.Create(bi));
                 encoder.Save(m);
                 //Crea un objeto bitmap y lo transforma en un iTextSharp.text.Image
-                System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(m);
+                using System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(m);
                 using (MemoryStream memory = new MemoryStream())
                 {
                     bmp.Save(memory, System.Drawing.Imaging.ImageFormat.Bmp);

@@ -75,6 +75,7 @@ namespace Welronia.Fpsico.Helpers
             this.ResourceDictionary.Source = App.GetLanguageUri(this.Language.Code);
 
             string tempPdfPath = Path.GetTempFileName();
+            string tempEncryptPath = System.IO.Path.GetTempFileName();
 
             try
             {
@@ -113,7 +114,6 @@ namespace Welronia.Fpsico.Helpers
                     doc.Close();
                 }
 
-                string tempEncryptPath = System.IO.Path.GetTempFileName();
                 var reader = new iTextSharp.text.pdf.PdfReader(tempPdfPath);
 
                 using (FileStream f = new FileStream(tempEncryptPath, FileMode.Create, FileAccess.ReadWrite))
@@ -131,17 +131,6 @@ namespace Welronia.Fpsico.Helpers
 
                 var utils = new ReportClasses();
                 utils.EncryptPdf(tempEncryptPath, Path.GetDirectoryName(path) + "\\" + Path.GetFileNameWithoutExtension(path));
-
-                //* Borrado de los archivos temporales /////
-                try
-                {
-                    System.IO.File.Delete(tempPdfPath);
-                    System.IO.File.Delete(tempEncryptPath);
-                }
-                catch (Exception ex)
-                {
-                    App.LogCurrentException(ex);
-                }
                 return true;
             }
             catch (Exception ex)
@@ -158,6 +147,19 @@ namespace Welronia.Fpsico.Helpers
                     System.Windows.MessageBox.Show((string)System.Windows.Application.Current.FindResource("GeneratePDFError"), (string)System.Windows.Application.Current.FindResource("MBoxTitleGeneratePDF"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 }
                 return false;
+            }
+            finally
+            {
+                //* Borrado de los archivos temporales /////
+                try
+                {
+                    System.IO.File.Delete(tempPdfPath);
+                    System.IO.File.Delete(tempEncryptPath);
+                }
+                catch (Exception ex)
+                {
+                    App.LogCurrentException(ex);
+                }
             }
         }
 
@@ -270,7 +272,7 @@ namespace Welronia.Fpsico.Helpers
                 // Encode the image
                 encoder.Save(ms);
 
-                System.Drawing.Bitmap image = new System.Drawing.Bitmap(ms);
+                using System.Drawing.Bitmap image = new System.Drawing.Bitmap(ms);
 
                 using (System.IO.MemoryStream ms2 = new MemoryStream())
                 {
