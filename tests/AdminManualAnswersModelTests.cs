@@ -50,6 +50,8 @@ namespace Welronia.Fpsico.Tests
             fixedModel.Rows[0].Cells[2].Value = 5;
             Assert.Equal(1, errorsChanged);
             variable.Rows[1].Cells[0].Value = 0;
+            variable.Rows[1].Cells[0].Value = 9;
+            Assert.Single(variable.Rows[1].Cells[0].GetErrors("Value"));
             variable.Rows[1].Cells[1].Value = -1;
 
             Assert.Equal(new[] { "V10", "V11", "F1" }, AdminManualAnswersModel.ValidateSurvey(study, variable, fixedModel));

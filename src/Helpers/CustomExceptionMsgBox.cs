@@ -84,8 +84,10 @@ namespace Welronia.Fpsico.Helpers
 		}
 		public static void GetMsgBox(string cType, string message, string title)
 		{
+			string defaultHeader = Header;
 			Header = title;
 			GetMsgBox(cType, message);
+			Header = defaultHeader;
 		}
 
 		public static void GetMsgBox(string cType, string message, string[] customParams = null)

@@ -19,6 +19,7 @@ namespace Welronia.Fpsico.Helpers
         /// <returns>True si lo logra compactar, caso contrario false.</returns>
         public static bool CompactJetDatabase(string fileName)
         {
+            object objJet = null;
             try
             {
                 string sourceDb = AppDomain.CurrentDomain.BaseDirectory + fileName;
@@ -26,14 +27,13 @@ namespace Welronia.Fpsico.Helpers
                 var folder = Path.GetDirectoryName(sourceDb);
                 var restoreFileName = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".mdb");
 
-                object objJet = Activator.CreateInstance(Type.GetTypeFromProgID("JRO.JetEngine"));
+                objJet = Activator.CreateInstance(Type.GetTypeFromProgID("JRO.JetEngine"));
                 object[] parameters = new object[] { string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password=" + Constants.DatabasePassword + ";Data source={0}; Persist Security Info=False",
                     sourceDb), string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Jet OLEDB:Database Password=" + Constants.DatabasePassword + ";Data source={0}; Jet OLEDB:Engine Type=5", restoreFileName) };
                 objJet.GetType().InvokeMember("CompactDatabase", BindingFlags.InvokeMethod, null, objJet, parameters);
-                File.Delete(sourceDb);
+                // La copia sobrescribe el original, que así no se pierde si la copia falla.
                 File.Copy(restoreFileName, sourceDb, true);
                 File.Delete(restoreFileName);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(objJet);
 
                 return true;
             }
@@ -42,6 +42,10 @@ namespace Welronia.Fpsico.Helpers
                 App.LogCurrentException(ex);
                 MessageBox.Show(String.Format("Error: {0} ", ex.Message));
                 throw;
+            }
+            finally
+            {
+                if (objJet != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(objJet);
             }
         }
 
@@ -56,10 +60,16 @@ namespace Welronia.Fpsico.Helpers
                 ";Jet OLEDB:Engine Type=5";
 
             object catalog = Activator.CreateInstance(Type.GetTypeFromProgID("ADOX.Catalog"));
-            object activeConnection = catalog.GetType().InvokeMember("Create", BindingFlags.InvokeMethod, null, catalog, new object[] { connectionString });
-            activeConnection.GetType().InvokeMember("Close", BindingFlags.InvokeMethod, null, activeConnection, null);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(activeConnection);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(catalog);
+            try
+            {
+                object activeConnection = catalog.GetType().InvokeMember("Create", BindingFlags.InvokeMethod, null, catalog, new object[] { connectionString });
+                activeConnection.GetType().InvokeMember("Close", BindingFlags.InvokeMethod, null, activeConnection, null);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(activeConnection);
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(catalog);
+            }
 
             using (var connection = new System.Data.OleDb.OleDbConnection(connectionString))
             {

@@ -579,8 +579,8 @@ namespace Welronia.Fpsico.Helpers
                                 {
                                     using (OleDbCommand literalTextCommand2 = new OleDbCommand("SELECT LiteralText FROM Literal WHERE QuestionId = " + destQuestionId, destConnection))
                                     {
-                                        OleDbDataReader literalTextCommandReader1 = literalTextCommand1.ExecuteReader();
-                                        OleDbDataReader literalTextCommandReader2 = literalTextCommand2.ExecuteReader();
+                                        using OleDbDataReader literalTextCommandReader1 = literalTextCommand1.ExecuteReader();
+                                        using OleDbDataReader literalTextCommandReader2 = literalTextCommand2.ExecuteReader();
 
                                         List<string> sourceLiteralText = new List<string>();
                                         List<string> destLiteralText = new List<string>();
@@ -624,8 +624,8 @@ namespace Welronia.Fpsico.Helpers
                                 {
                                     using (OleDbCommand answerIdCommand2 = new OleDbCommand("SELECT AnswerId FROM Answer WHERE QuestionId = " + destQuestionId, destConnection))
                                     {
-                                        OleDbDataReader answerIdCommandReader1 = answerIdCommand1.ExecuteReader();
-                                        OleDbDataReader answerIdCommandReader2 = answerIdCommand2.ExecuteReader();
+                                        using OleDbDataReader answerIdCommandReader1 = answerIdCommand1.ExecuteReader();
+                                        using OleDbDataReader answerIdCommandReader2 = answerIdCommand2.ExecuteReader();
                                         while (answerIdCommandReader1.Read())
                                         {
                                             int answerId1 = (int)answerIdCommandReader1["AnswerId"];
@@ -640,8 +640,8 @@ namespace Welronia.Fpsico.Helpers
                                             {
                                                 using (OleDbCommand answerTextCommand2 = new OleDbCommand("SELECT LiteralText FROM Literal WHERE AnswerId = " + answerId2, destConnection))
                                                 {
-                                                    OleDbDataReader answerTextCommandReader1 = answerTextCommand1.ExecuteReader();
-                                                    OleDbDataReader answerTextCommandReader2 = answerTextCommand2.ExecuteReader();
+                                                    using OleDbDataReader answerTextCommandReader1 = answerTextCommand1.ExecuteReader();
+                                                    using OleDbDataReader answerTextCommandReader2 = answerTextCommand2.ExecuteReader();
 
                                                     List<string> sourceLiteralText = new List<string>();
                                                     List<string> destLiteralText = new List<string>();
@@ -876,8 +876,8 @@ namespace Welronia.Fpsico.Helpers
                                                     query1.Parameters.AddWithValue("@QuestionId", readSurveyAnswerCommandReader["QuestionId"]);
                                                     using (OleDbCommand query2 = new OleDbCommand("SELECT AnswerId FROM Answer WHERE QuestionId = " + destQuestionId + " ORDER BY AnswerId", destConnection))
                                                     {
-                                                        OleDbDataReader sourceAnswerIds = query1.ExecuteReader();
-                                                        OleDbDataReader destAnswerIds = query2.ExecuteReader();
+                                                        using OleDbDataReader sourceAnswerIds = query1.ExecuteReader();
+                                                        using OleDbDataReader destAnswerIds = query2.ExecuteReader();
                                                         while (sourceAnswerIds.Read())
                                                         {
                                                             destAnswerIds.Read();
